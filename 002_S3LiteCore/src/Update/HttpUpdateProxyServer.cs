@@ -1,0 +1,1 @@
+namespace S3Lite.Core.Update;
