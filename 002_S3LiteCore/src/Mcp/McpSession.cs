@@ -5,6 +5,9 @@ using Serilog;
 
 namespace S3Lite.Core.Mcp;
 
+/// <summary>
+/// Lifecycle of an assistant session; Terminated is the final state.
+/// </summary>
 public enum McpSessionState
 {
     Created, Active, Idle, Terminated

@@ -82,7 +82,7 @@ namespace S3Lite.Core.Services
                     var baseEndpoint = isHttp ? $"{host}:{port}" : $"{host}";
                     _virtualHostedClient = new VirtualHostedS3Client(
                         account.AccessKey, account.SecretKey, region,
-                        baseEndpoint, service, _httpClient, useSSL: false, isExplicitHttp: isHttp);
+                        baseEndpoint, service, _httpClient, isHttp: isHttp);
 
                     Log.Information("虚拟主机风格: BaseEndpoint={Base}, Service={Service}, Region={Region}",
                         baseEndpoint, service, region);
@@ -113,7 +113,7 @@ namespace S3Lite.Core.Services
                         builder = builder.WithSSL();
                     }
 
-                    builder = builder.WithHttpClient(_httpClient, disposeClient: false);
+                    builder = builder.WithHttpClient(_httpClient, disposeHttpClient: false);
                     _minioClient = builder.Build();
 
                     Log.Information("Minio SDK路径风格: Endpoint={Host}:{Port}, SSL={SSL}, Region={Region}",
@@ -353,7 +353,7 @@ namespace S3Lite.Core.Services
         /// <summary>
         /// 列出对象
         /// </summary>
-        public async Task<List<S3ObjectItem>> ListObjectsAsync(string bucketName, string? prefix = null, string delimiter = "/")
+        public async Task<List<S3ObjectItem>> ListObjectsAsync(string bucketName, string? prefix = null, string? delimiter = "/")
         {
             EnsureConnected();
 
@@ -371,7 +371,7 @@ namespace S3Lite.Core.Services
                 var listArgs = new ListObjectsArgs()
                     .WithBucket(bucketName)
                     .WithPrefix(prefix ?? "")
-                    .WithRecursive(false);
+                    .WithRecursive(delimiter == null);
 
                 await foreach (var item in _minioClient!.ListObjectsEnumAsync(listArgs))
                 {
@@ -662,9 +662,8 @@ namespace S3Lite.Core.Services
 
                 if (_useVirtualHostedStyle)
                 {
-                    await _virtualHostedClient!.DownloadFileAsync(bucketName, key, tempPath, progress, cancellationToken, resumeOffset, throttler);
-                    // 覆盖已存在的目标
-                    System.IO.File.Move(tempPath, localPath, overwrite: true);
+                    // 虚拟主机客户端自行写 localPath + ".s3lite_tmp" 并在完成后覆盖目标
+                    await _virtualHostedClient!.DownloadFileAsync(bucketName, key, localPath, progress, cancellationToken, resumeOffset, throttler);
                     Log.Information("下载完成: {Bucket}/{Key} -> {Local}", bucketName, key, localPath);
                     return;
                 }

@@ -655,7 +655,7 @@ internal class VirtualHostedS3Client : IDisposable
             response.Dispose();
             throw new S3OperationException(
                 $"S3重定向到 {redirectEndpoint}, 但带请求体的操作无法自动重试",
-                errorCode: "PermanentRedirect",
+                s3ErrorCode: "PermanentRedirect",
                 httpStatusCode: code,
                 suggestedAction: "请将该账户的Endpoint修改为正确的地址后重试");
         }
@@ -719,7 +719,7 @@ internal class VirtualHostedS3Client : IDisposable
 
         throw new S3OperationException(
             message ?? $"S3操作失败: HTTP {(int)response.StatusCode}",
-            errorCode: errorCode,
+            s3ErrorCode: errorCode,
             httpStatusCode: (int)response.StatusCode,
             suggestedAction: GetSuggestedAction(errorCode, (int)response.StatusCode));
     }

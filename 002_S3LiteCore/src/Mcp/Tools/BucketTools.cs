@@ -100,7 +100,7 @@ namespace S3Lite.Core.Mcp.Tools
         }
 
         /// <summary>解析/建立连接; 返回可用 S3Service。任一账户可用。</summary>
-        public static async Task<Services.S3Service> RequireConnectionAsync(Func<McpSessionManager> getSession, IDictionary<string, object> args)
+        public static async Task<Services.S3Service> RequireConnectionAsync(Func<McpSessionManager> getSession, IDictionary<string, object?> args)
         {
             var session = getSession();
             var accountId = McpToolArgs.GetString(args, "account_id");

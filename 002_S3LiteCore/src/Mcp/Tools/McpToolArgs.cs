@@ -7,7 +7,7 @@ namespace S3Lite.Core.Mcp.Tools
     /// <summary>MCP 工具参数辅助 + 错误返回工具。</summary>
     public static class McpToolArgs
     {
-        public static string? GetString(IDictionary<string, object> args, string key)
+        public static string? GetString(IDictionary<string, object?> args, string key)
         {
             // Any non-null value is turned into text with ToString, so numbers and JSON elements
             // come back as text rather than null.
@@ -15,7 +15,7 @@ namespace S3Lite.Core.Mcp.Tools
             return null;
         }
 
-        public static bool GetBool(IDictionary<string, object> args, string key)
+        public static bool GetBool(IDictionary<string, object?> args, string key)
         {
             if (args.TryGetValue(key, out var v) && v != null)
             {
@@ -35,7 +35,7 @@ namespace S3Lite.Core.Mcp.Tools
             return false;
         }
 
-        public static int GetInt(IDictionary<string, object> args, string key, int defaultValue = 0)
+        public static int GetInt(IDictionary<string, object?> args, string key, int defaultValue = 0)
         {
             if (args.TryGetValue(key, out var v) && v != null)
             {
@@ -58,7 +58,7 @@ namespace S3Lite.Core.Mcp.Tools
             return defaultValue;
         }
 
-        public static long GetLong(IDictionary<string, object> args, string key, long defaultValue = 0)
+        public static long GetLong(IDictionary<string, object?> args, string key, long defaultValue = 0)
         {
             if (args.TryGetValue(key, out var v) && v != null)
             {
