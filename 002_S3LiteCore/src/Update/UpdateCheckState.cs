@@ -7,7 +7,7 @@ public class UpdateCheckState
 {
     /// <summary>最近一次成功检查得到的最新版本（"1.3.2"）。</summary>
     public string? LatestKnownVersion { get; set; }
-    /// <summary>最近一次检查（成功或失败）的时间，用于检查间隔。</summary>
+    /// <summary>最近一次成功检查的时间，用于检查间隔（失败的检查不记录，下次照常重试）。</summary>
     public DateTime? LastCheckUtc { get; set; }
     /// <summary>已弹过提示气泡的版本。</summary>
     public string? PromptedVersion { get; set; }
