@@ -83,7 +83,7 @@ public static class ObjectTools
                         return McpToolArgs.Error($"对象不存在: {bucket}/{key}");
 
                     // 尝试列目录拿到完整元信息; 若未列出则按全部键查找
-                    var items = await session.ListObjectsAsync(bucket, "", "/");
+                    var items = await session.ListObjectsAsync(bucket, key[..(key.LastIndexOf('/') + 1)], "/");
                     var hit = items.FirstOrDefault(o => o.Key == key);
                     if (hit == null)
                     {
