@@ -8,7 +8,15 @@ using S3Lite.Core.Services;
 
 namespace S3Lite.Tests;
 
+/// <summary>
+/// Runs alone, after the parallel tests: each AccountService instance rewrites accounts.json from its own cache, so
+/// account.create here would otherwise drop accounts that other tests' instances saved meanwhile.
+/// </summary>
+[CollectionDefinition(nameof(McpServerTests), DisableParallelization = true)]
+public class McpServerCollection;
+
 /// <summary>The MCP HTTP server driven by the SDK's own MCP client (real JSON-RPC over Streamable HTTP).</summary>
+[Collection(nameof(McpServerTests))]
 public class McpServerTests
 {
     private static readonly string[] DefaultTools =
@@ -19,6 +27,9 @@ public class McpServerTests
         "object.list", "object.stat", "object.exists", "object.copy", "object.move", "object.read", "object.read_range",
         "object.preview", "object.write", "object.upload", "object.get_presigned_url",
     ];
+
+    /// <summary>One store for the class (see <see cref="McpServerCollection"/>).</summary>
+    private static readonly AccountService Accounts = new();
 
     private static string S3Url => Environment.GetEnvironmentVariable("S3LITE_TEST_S3")
         ?? throw new InvalidOperationException("S3LITE_TEST_S3 is not set (start stubs/s3-server.sh)");
@@ -39,7 +50,7 @@ public class McpServerTests
     /// <summary>Starts a server, connects a client and creates a path-style account on the S3 stand-in through account.create.</summary>
     private static async Task<(McpHttpServer Server, McpClient Client, string AccountId)> StartWithAccountAsync(McpFeatureOptions features)
     {
-        var server = new McpHttpServer(new AccountService());
+        var server = new McpHttpServer(Accounts);
         await server.StartAsync(0, TestContext.Current.CancellationToken);
         server.ReloadTools(features);
         var client = await ConnectAsync(server.ListenUrl!);
@@ -54,8 +65,7 @@ public class McpServerTests
     [Fact]
     public async Task HttpServerListsDefaultToolsManagesAccountsAndFreesItsPortOnStop()
     {
-        var accounts = new AccountService();
-        var server = new McpHttpServer(accounts);
+        var server = new McpHttpServer(Accounts);
         await server.StartAsync(0, TestContext.Current.CancellationToken);
         server.ReloadTools(new McpFeatureOptions());
         var port = new Uri(server.ListenUrl!).Port;
@@ -75,7 +85,7 @@ public class McpServerTests
                 ["name"] = "mcp-account", ["endpoint"] = "http://127.0.0.1:9", ["access_key"] = "AK", ["secret_key"] = "top-secret",
             });
             var id = created.GetProperty("account_id").GetString()!;
-            Assert.Equal("mcp-account", accounts.GetAccount(id)!.Name);
+            Assert.Equal("mcp-account", Accounts.GetAccount(id)!.Name);
 
             var got = await CallAsync(client, "account.get", new() { ["account_id"] = id });
             Assert.Equal("mcp-account", got.GetProperty("name").GetString());
@@ -94,6 +104,7 @@ public class McpServerTests
 
         // The freed port can be taken again by a fixed-port start.
         await server.StartAsync(port, TestContext.Current.CancellationToken);
+        server.ReloadTools(new McpFeatureOptions());
         Assert.Equal($"http://127.0.0.1:{port}/mcp", server.ListenUrl);
         await using (var again = await ConnectAsync(server.ListenUrl!))
             Assert.Equal(DefaultTools.Order(), await ToolNamesAsync(again));
@@ -189,7 +200,7 @@ public class McpServerTests
     [Fact]
     public async Task FeatureSwitchesAndReadOnlyModeDecideTheListedTools()
     {
-        await using var server = new McpHttpServer(new AccountService(), readOnly: true);
+        await using var server = new McpHttpServer(Accounts, readOnly: true);
         await server.StartAsync(0, TestContext.Current.CancellationToken);
         var allOn = new McpFeatureOptions { AccountDelete = true, BucketDelete = true, ObjectDelete = true };
         server.ReloadTools(allOn);
