@@ -64,6 +64,13 @@ public class S3OperationException : Exception
             if (minio.ServerResponse?.StatusCode is { } sc)
                 httpCode = (int)sc;
         }
+        else if (ex is S3OperationException inner)
+        {
+            // 虚拟主机风格客户端已从错误体解析出错误码与状态码, 重新包装时沿用
+            s3Code = inner.S3ErrorCode;
+            httpCode = inner.HttpStatusCode;
+            requestId = inner.RequestId;
+        }
 
         if (ex is AccessDeniedException)
         {
