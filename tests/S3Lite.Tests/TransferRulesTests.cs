@@ -22,12 +22,12 @@ public class TransferRulesTests
     public void RateLimiterSharesOneBudgetAndAppliesLimitChangesLive()
     {
         var limiter = new TransferRateLimiter(400_000);
-        var one = TimePush(limiter, 1, 100_000);
-        var two = TimePush(limiter, 2, 100_000);
+        var one = TimePush(limiter, 1, 200_000);
+        var two = TimePush(limiter, 2, 200_000);
         Assert.True(two > one * 1.5, $"two transfers on one limiter took {two:0.000}s vs {one:0.000}s for one");
 
         limiter.UpdateLimit(0);
-        var unlimited = TimePush(limiter, 1, 100_000);
+        var unlimited = TimePush(limiter, 1, 200_000);
         Assert.True(unlimited < one / 4, $"unlimited took {unlimited:0.000}s vs {one:0.000}s limited");
     }
 
