@@ -24,7 +24,7 @@ public class ErrorMessageToBrushConverter : IValueConverter
         var hasErrorMessage = !string.IsNullOrEmpty(value as string);
         var app = Avalonia.Application.Current;
         var key = hasErrorMessage ? "ErrorBrush" : "TextTertiaryBrush";
-        if (app != null && app.TryGetResource(key, null, out var obj) && obj is IBrush brush)
+        if (app != null && app.TryGetResource(key, app.ActualThemeVariant, out var obj) && obj is IBrush brush)
             return brush;
         // A new brush is built on each call when the theme lookup fails.
         return hasErrorMessage

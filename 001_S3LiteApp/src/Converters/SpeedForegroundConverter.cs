@@ -32,7 +32,7 @@ public class SpeedForegroundConverter : IValueConverter
         var app = Avalonia.Application.Current;
         // A negative speed counts as not positive and is shown in grey.
         var key = speed > 0 ? "PrimaryBrush" : "TextTertiaryBrush";
-        if (app != null && app.TryGetResource(key, null, out var obj) && obj is IBrush brush)
+        if (app != null && app.TryGetResource(key, app.ActualThemeVariant, out var obj) && obj is IBrush brush)
             return brush;
 
         // 回退

@@ -20,7 +20,7 @@ public class TransferStatusToStateBrushConverter : IValueConverter
     /// </summary>
     private static IBrush GetBrush(string key, byte r, byte g, byte b)
     {
-        if (Avalonia.Application.Current?.TryGetResource(key, null, out var obj) ?? false)
+        if (Avalonia.Application.Current?.TryGetResource(key, Avalonia.Application.Current.ActualThemeVariant, out var obj) ?? false)
             if (obj is IBrush brush) return brush;
         return new SolidColorBrush(Color.FromRgb(r, g, b));
     }
@@ -39,8 +39,8 @@ public class TransferStatusToStateBrushConverter : IValueConverter
             return status switch
             {
                 TransferStatus.Queued => GetBrush("TextSecondaryBrush", 107,114,128),
-                TransferStatus.Running => GetBrush("PrimaryBrush", 37, 99, 235),
-                TransferStatus.Succeeded => GetBrush("SuccessBrush", 22, 163, 74),
+                TransferStatus.InProgress => GetBrush("PrimaryBrush", 37, 99, 235),
+                TransferStatus.Completed => GetBrush("SuccessBrush", 22, 163, 74),
                 TransferStatus.Failed => GetBrush("ErrorBrush", 220, 38, 38),
                 _ => GetBrush("TextSecondaryBrush", 107,114,128)
             };

@@ -2,6 +2,10 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Templates;
+using Avalonia.Threading;
+using S3Lite.App.ViewModels;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
@@ -29,8 +33,23 @@ public partial class McpPanelDialog : Window
     protected override void OnClosed(EventArgs e)
     {
         _runtimeTimer.Stop();
+        // 取消订阅
+        if (DataContext is McpPanelViewModel viewModel)
+        {
+            viewModel.CopyAddressRequested -= OnCopyAddressRequested;
+            viewModel.CloseRequested -= OnCloseRequested;
+            viewModel.ConfirmSaveRequested = null;
+            Closing -= OnWindowClosing;
+        }
+
         base.OnClosed(e);
     }
+
+    private readonly DispatcherTimer _runtimeTimer = new() { Interval = TimeSpan.FromSeconds(1) };
+
+    /// <summary>工具开关列表的行模板：每个 McpFeatureItem 一行（标题、说明、滑块开关）。</summary>
+    private static IDataTemplate CreateToolGroupTemplate()
+        => new FuncDataTemplate<McpFeatureItem>((_, _) => BuildFeatureToggleRow());
 
     private void BuildLayout()
     {
@@ -70,7 +89,7 @@ public partial class McpPanelDialog : Window
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        BindPath(headerIconPath, Shape.FillProperty, "HeaderIconBrush");
+        BindPath(headerIconPath, Shape.FillProperty, "StatusIconBrush");
 
         var headerIcon = new Border
         {
@@ -125,9 +144,9 @@ public partial class McpPanelDialog : Window
         // Column 0 is the star column in the footer, so the switch sits left and the button row is
         // pushed right.
         Grid.SetColumn(serviceSwitch, 0);
-        // IsChecked binds two-way by default, so toggling the switch writes IsServiceEnabled
+        // IsChecked binds two-way by default, so toggling the switch writes IsServiceSwitch
         // directly.
-        BindPath(serviceSwitch, ToggleButton.IsCheckedProperty, "IsServiceEnabled");
+        BindPath(serviceSwitch, ToggleButton.IsCheckedProperty, "IsServiceSwitch");
 
         var restartLabel = new TextBlock();
         BindPath(restartLabel, TextBlock.TextProperty, "RestartButtonText");
@@ -139,9 +158,9 @@ public partial class McpPanelDialog : Window
 
         var saveButton = ActionButton("primary", "IconCheck", new TextBlock { Text = "保存" }, "SaveCommand", new Thickness(14, 7), 6);
         // Save is shown only while there are unsaved edits.
-        BindPath(saveButton, Visual.IsVisibleProperty, "HasChanges");
+        BindPath(saveButton, Visual.IsVisibleProperty, "HasUnsavedChanges");
 
-        var closeButton = ActionButton("soft", "IconClose", new TextBlock { Text = "关闭" }, "CloseCommand", new Thickness(14, 7), 6);
+        var closeButton = ActionButton("soft", "IconClose", new TextBlock { Text = "关闭" }, "ClosePanelCommand", new Thickness(14, 7), 6);
 
         var footerButtons = Row(8, restartButton, saveButton, closeButton);
         footerButtons.VerticalAlignment = VerticalAlignment.Center;
@@ -157,7 +176,7 @@ public partial class McpPanelDialog : Window
 
         // Notice
         var noticeText = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap };
-        BindPath(noticeText, TextBlock.TextProperty, "NoticeText");
+        BindPath(noticeText, TextBlock.TextProperty, "Feedback");
         BindResource(noticeText, TextBlock.ForegroundProperty, "PrimaryBrush");
 
         var notice = new Border
@@ -167,7 +186,7 @@ public partial class McpPanelDialog : Window
             Margin = new Thickness(24, 0, 24, 12),
             Child = noticeText
         };
-        BindPath(notice, Visual.IsVisibleProperty, "HasNotice");
+        BindPath(notice, Visual.IsVisibleProperty, "HasFeedback");
         BindResource(notice, Border.BackgroundProperty, "PrimarySurfaceBrush");
         DockPanel.SetDock(notice, Dock.Bottom);
 
@@ -185,18 +204,18 @@ public partial class McpPanelDialog : Window
         };
         // OneWay because TextBox.Text binds two-way by default. The address is read-only and must
         // never be written back to the view model.
-        BindPath(endpointBox, TextBox.TextProperty, "McpEndpoint", BindingMode.OneWay);
+        BindPath(endpointBox, TextBox.TextProperty, "AddressDisplay", BindingMode.OneWay);
         BindResource(endpointBox, TemplatedControl.BackgroundProperty, "SurfaceAltBrush");
 
-        var copyEndpointButton = CopyButton("CopyEndpointCommand");
+        var copyEndpointButton = CopyButton("CopyAddressCommand");
         // The address is only copyable while the service runs. The text stays visible either way.
-        BindPath(copyEndpointButton, InputElement.IsEnabledProperty, "IsRunning");
+        BindPath(copyEndpointButton, InputElement.IsEnabledProperty, "IsEnabled");
 
         var endpointRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         endpointRow.Children.AddRange(new Control[] { endpointBox, copyEndpointButton });
 
         var endpointHint = Label(null, 11, "TextTertiaryBrush");
-        BindPath(endpointHint, TextBlock.TextProperty, "EndpointHint");
+        BindPath(endpointHint, TextBlock.TextProperty, "AddressHint");
 
         var endpointCard = Card(Column(12,
             Column(10,
@@ -212,7 +231,7 @@ public partial class McpPanelDialog : Window
             Row(8,
                 IconPath("IconSettings", "TextSecondaryBrush", 14),
                 Label("接入配置（粘贴到 AI 客户端）", 12.5, "TextPrimaryBrush", FontWeight.SemiBold)),
-            ConfigBlock("HttpConfigJson", "CopyHttpConfigCommand", "IsRunning", httpTag, "需先开启服务"),
+            ConfigBlock("HttpConfigJson", "CopyHttpConfigCommand", "IsEnabled", httpTag, "需先开启服务"),
             ConfigBlock("StdioConfigJson", "CopyStdioConfigCommand", null, stdioTag, "无需开启服务，AI 客户端直接拉起")));
 
         // Getting started
@@ -253,10 +272,10 @@ public partial class McpPanelDialog : Window
         var toolsHint = Label("控制哪些功能开放给 AI 客户端调用。保存后实时生效，无需重启服务。", 11, "TextTertiaryBrush");
         toolsHint.TextWrapping = TextWrapping.Wrap;
 
-        // Groups supplies the items, and the template built in CreateToolGroupTemplate renders
+        // FeatureItems supplies the items, and the template built in CreateToolGroupTemplate renders
         // each one. The hint notes these changes apply on save without a restart.
         var toolGroups = new ItemsControl { ItemTemplate = CreateToolGroupTemplate() };
-        BindPath(toolGroups, ItemsControl.ItemsSourceProperty, "Groups");
+        BindPath(toolGroups, ItemsControl.ItemsSourceProperty, "FeatureItems");
 
         var toolsCard = Card(Column(10,
             Row(8,

@@ -21,16 +21,11 @@ namespace S3Lite.App.Infrastructure;
 
 public partial class McpPanelDialog : Window
 {
-    public McpPanelDialog()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Restyles a plain ToggleButton as a switch. The theme replaces the whole template, so the
     /// default button visuals never show.
     /// </summary>
-    private static ControlTheme BuildToggleSwitchTheme()
+    internal static ControlTheme CreateSliderSwitchTheme()
     {
         var theme = new ControlTheme(typeof(ToggleButton));
         theme.Setters.Add(new Setter(InputElement.CursorProperty, new Cursor(StandardCursorType.Hand)));

@@ -44,7 +44,7 @@ public partial class McpPanelDialog : Window
             FontSize = 12.5,
             FontWeight = FontWeight.SemiBold,
         };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
         // Brush comes from a resource observable, not a fixed colour, so the text follows theme
         // switches while the dialog stays open.
         title.Bind(TextBlock.ForegroundProperty, title.GetResourceObservable("TextPrimaryBrush"));

@@ -12,11 +12,6 @@ namespace S3Lite.App.Infrastructure;
 /// </summary>
 public partial class McpPanelDialog : Window
 {
-    public McpPanelDialog()
-    {
-        InitializeComponent();
-    }
-
     protected override void OnOpened(EventArgs e)
     {
         base.OnOpened(e);
@@ -33,20 +28,6 @@ public partial class McpPanelDialog : Window
             // 当用户点击系统关闭按钮时，如果有变更，先确认
             Closing += OnWindowClosing;
         }
-    }
-
-    protected override void OnClosed(EventArgs e)
-    {
-        // 取消订阅
-        if (DataContext is McpPanelViewModel viewModel)
-        {
-            viewModel.CopyAddressRequested -= OnCopyAddressRequested;
-            viewModel.CloseRequested -= OnCloseRequested;
-            viewModel.ConfirmSaveRequested = null;
-            Closing -= OnWindowClosing;
-        }
-
-        base.OnClosed(e);
     }
 
     private void OnWindowClosing(object? sender, Avalonia.Controls.WindowClosingEventArgs e)

@@ -18,9 +18,9 @@ public static class ThemeBrushes
 
     public static IBrush Get(string key, string fallbackHex)
     {
-        // The lookup passes a null theme variant. A key that is missing or not a brush falls
+        // The lookup uses the current theme variant. A key that is missing or not a brush falls
         // through to the fallback colour.
-        if (Application.Current?.TryGetResource(key, null, out var value) == true
+        if (Application.Current?.TryGetResource(key, Application.Current.ActualThemeVariant, out var value) == true
             && value is IBrush brush) return brush;
         // A new brush is allocated on every fallback; Color.Parse throws if fallbackHex is not a
         // valid colour string.

@@ -12,13 +12,13 @@ namespace S3Lite.App.ViewModels;
 public interface IMcpPanelHost
 {
     bool IsRunning { get; }
-    string ListenUrl { get; }
+    string? ListenUrl { get; }
 
     /// <summary>
     /// The tuple reports success and a message, so a failed start comes back as a value rather than
     /// an exception.
     /// </summary>
-    Task<(bool, string)> StartAsync(int port);
+    Task<(bool Success, string? Url)> StartAsync(int port);
     Task StopAsync();
     Task<string> TestConnectionAsync();
 

@@ -109,8 +109,8 @@ public partial class MainWindowViewModel : ObservableObject
 
     public IBrush UpdateIconBrush => _updateIndicator switch
     {
-        UpdateIndicator.Green => UpdateGreenBrush,
-        UpdateIndicator.Red => UpdateRedBrush,
+        UpdateIndicator.UpToDate => UpdateGreenBrush,
+        UpdateIndicator.UpdateAvailable => UpdateRedBrush,
         _ => UpdateGrayBrush
     };
 
@@ -119,8 +119,8 @@ public partial class MainWindowViewModel : ObservableObject
 
     public string UpdateToolTip => _updateIndicator switch
     {
-        UpdateIndicator.Red => $"发现新版本 v{LatestKnownDisplay}（当前 {AppVersion}）\n点击前往下载\n\n{ProductPageHint}",
-        UpdateIndicator.Green => $"已是最新版本 {AppVersion}\n\n{ProductPageHint}",
+        UpdateIndicator.UpdateAvailable => $"发现新版本 v{LatestKnownDisplay}（当前 {AppVersion}）\n点击前往下载\n\n{ProductPageHint}",
+        UpdateIndicator.UpToDate => $"已是最新版本 {AppVersion}\n\n{ProductPageHint}",
         _ => ProductPageHint
     };
 
@@ -217,7 +217,7 @@ public partial class MainWindowViewModel : ObservableObject
             while (!ct.IsCancellationRequested)
             {
                 var outcome = await UpdateCheckService!.CheckAsync(ct).ConfigureAwait(false);
-                if (outcome.Kind != CheckResultKind.SkippedByInterval)
+                if (outcome.Kind != CheckResultKind.Cooldown)
                 {
                     Log.Information("更新检查完成: kind={Kind}, latest={Latest}", outcome.Kind, outcome.LatestVersion ?? "-");
                     // The check runs on a pool thread, so UI refresh is marshalled back.
@@ -255,7 +255,7 @@ public partial class MainWindowViewModel : ObservableObject
         _updateIndicator = _updateCheckService.ResolveIndicator(local);
         RaiseUpdateUiChanged();
 
-        if (_updateIndicator == UpdateIndicator.Red)
+        if (_updateIndicator == UpdateIndicator.UpdateAvailable)
         {
             TryShowUpdateBubble();
         }

@@ -1,9 +1,6 @@
 using System;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using S3Lite.App.Dialogs;
-using S3Lite.App.Models;
-using S3Lite.App.Services;
 using S3Lite.Core.Models;
 
 namespace S3Lite.App.ViewModels;

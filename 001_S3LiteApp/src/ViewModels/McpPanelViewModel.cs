@@ -409,7 +409,7 @@ public partial class McpPanelViewModel : ObservableObject
         if (!ok)
         {
             var choice = await _portConflictPrompt();
-            if (choice == McpPortConflictChoice.Auto)
+            if (choice == McpPortConflictChoice.AutoAssign)
             {
                 (ok, msg) = await _host.StartAsync(0);
                 if (!ok)

@@ -725,7 +725,7 @@ public partial class PreviewPanelViewModel : ObservableObject, IDisposable
             var ext = Path.GetExtension(requestItem.Key).TrimStart('.');
             if (ext.Length == 0) ext = null;
             var svc = new PreviewService(_settings);
-            var result = await svc.PreviewAsync(_s3, new PreviewRequest(_bucket, requestItem.Key, 0, meta.Size, ExtensionOverride: ext), meta).ConfigureAwait(false);
+            var result = await svc.PreviewAsync(_s3, new PreviewRequest(_bucket, requestItem.Key, 0, meta.Size, Extension: ext), meta).ConfigureAwait(false);
             if (CurrentItem != requestItem) return;
 
             if (result.Type is not ("image" or "gif"))

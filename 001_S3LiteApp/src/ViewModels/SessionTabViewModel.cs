@@ -548,7 +548,7 @@ public partial class SessionTabViewModel : WorkspaceTab
         // 取消关联到本账户的进行中传输，短暂等待其结束
         var activeTasks = _transferService.GetTasks()
             .Where(t => t.AccountId == CurrentAccount?.Id &&
-                        (t.Status == TransferStatus.Running || t.Status == TransferStatus.Pending))
+                        (t.Status == TransferStatus.InProgress || t.Status == TransferStatus.Queued))
             .ToList();
         foreach (var t in activeTasks)
             _transferService.CancelTask(t.Id);

@@ -116,7 +116,7 @@ public partial class TransferPanelViewModel : ObservableObject
         new TransferFilterOption(TransferFilterKind.All, "全部"),
         new TransferFilterOption(TransferFilterKind.Active, "进行中"),
         new TransferFilterOption(TransferFilterKind.Completed, "已完成"),
-        new TransferFilterOption(TransferFilterKind.Failed, "失败", isAttention: true),
+        new TransferFilterOption(TransferFilterKind.Failed, "失败", isError: true),
     };
 
     [ObservableProperty]
@@ -278,7 +278,7 @@ public partial class TransferPanelViewModel : ObservableObject
                         Tasks.Insert(0, task);
                     listDirty = true;
                     break;
-                case TransferChangeKind.CompletedCleared:
+                case TransferChangeKind.Cleared:
                     // This removes failed and cancelled tasks as well as completed ones, matching
                     // the clear button shown when either count is non-zero.
                     foreach (var t in Tasks.Where(t => t.Status is TransferStatus.Completed or TransferStatus.Failed or TransferStatus.Cancelled).ToList())

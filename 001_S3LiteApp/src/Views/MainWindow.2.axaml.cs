@@ -13,6 +13,7 @@ using Serilog;
 using S3Lite.App.Infrastructure;
 using S3Lite.App.ViewModels;
 using S3Lite.Core.Models;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace S3Lite.App.Views;
 

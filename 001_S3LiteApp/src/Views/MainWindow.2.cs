@@ -427,4 +427,27 @@ public partial class MainWindow : Window
     {
         await ExecuteJumpAsync();
     }
+
+    /// <summary>
+    /// 跳转到输入的路径：JumpToPathAsync 返回 null 表示成功并关闭跳转层，否则在层内显示错误。
+    /// </summary>
+    private async Task ExecuteJumpAsync()
+    {
+        var vm = _viewModel?.SelectedSessionTab;
+        if (vm == null)
+        {
+            return;
+        }
+
+        JumpCompletionPopupRoot.IsOpen = false;
+        var error = await vm.JumpToPathAsync(JumpPathBoxRoot?.Text ?? vm.JumpPathText ?? "");
+        if (error == null)
+        {
+            HideJumpLayer();
+            return;
+        }
+
+        JumpErrorTextRoot.Text = error;
+        JumpErrorBoxRoot.IsVisible = true;
+    }
 }

@@ -10,6 +10,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Styling;
 using S3Lite.App.Controls;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace S3Lite.App.Views;
 

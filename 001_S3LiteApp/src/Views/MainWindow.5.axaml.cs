@@ -8,6 +8,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using S3Lite.App.ViewModels;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace S3Lite.App.Views;
 
@@ -98,15 +99,15 @@ public partial class MainWindow : Window
         };
         // These string bindings resolve against the window's DataContext. A misspelled path fails
         // silently and leaves the text blank.
-        summary[!TextBlock.TextProperty] = new Binding("AccountSummaryText");
+        summary[!TextBlock.TextProperty] = new Binding("AccountCountText");
         summary.Bind(TextBlock.ForegroundProperty, summary.GetResourceObservable("TextTertiaryBrush"));
         titleLine.Children.Add(summary);
 
         var probeStatus = new TextBlock { FontSize = 11.5 };
-        probeStatus[!TextBlock.TextProperty] = new Binding("ProbeStatusText");
+        probeStatus[!TextBlock.TextProperty] = new Binding("ProbeSummaryText");
         // The brush comes from the view model, so the status colour follows the probe result
         // rather than the theme.
-        probeStatus[!TextBlock.ForegroundProperty] = new Binding("ProbeStatusBrush");
+        probeStatus[!TextBlock.ForegroundProperty] = new Binding("ProbeSummaryBrush");
         titleText.Children.Add(probeStatus);
 
         var actions = new StackPanel
@@ -132,7 +133,7 @@ public partial class MainWindow : Window
         actions.Children.Add(probeHost);
 
         var probeButton = new Button { Classes = { "iconbtn" } };
-        probeButton[!Button.CommandProperty] = new Binding("ProbeAllAccountsCommand");
+        probeButton[!Button.CommandProperty] = new Binding("ProbeAllCommand");
         probeHost.Child = probeButton;
 
         var probeContent = new StackPanel
@@ -271,7 +272,7 @@ public partial class MainWindow : Window
         {
             ItemTemplate = new FuncDataTemplate<AccountRowViewModel>((_, _) => BuildAccountRow()),
         };
-        accountList[!ItemsControl.ItemsSourceProperty] = new Binding("FilteredAccounts");
+        accountList[!ItemsControl.ItemsSourceProperty] = new Binding("FilteredRows");
         scroller.Content = accountList;
 
         var emptyHint = new TextBlock
@@ -286,7 +287,7 @@ public partial class MainWindow : Window
         // The hint shares row 2 with the scroller and is added after it, so it draws on top. It
         // shows only when the converter reports a zero count, which covers a search that matches
         // nothing and an empty account list.
-        emptyHint[!Visual.IsVisibleProperty] = new Binding("FilteredAccounts.Count")
+        emptyHint[!Visual.IsVisibleProperty] = new Binding("FilteredRows.Count")
         {
             Converter = this.FindResource("IsZeroConverter") as IValueConverter,
         };

@@ -9,7 +9,7 @@ namespace S3Lite.App.Views;
 
 public partial class MainWindow : Window
 {
-    private class XamlClosure_5
+    private partial class XamlClosure_5
     {
         public static object Build_23(IServiceProvider serviceProvider)
         {
@@ -33,16 +33,16 @@ public partial class MainWindow : Window
             button.BindClass("selected", new Binding("IsSelected"), null);
             // The item's DataContext is the tab, so the binding walks up to the Window to reach
             // the shared view model command.
-            button.Bind(Button.CommandProperty, new Binding("DataContext.Filters.SelectFilterCommand")
+            button.Bind(Button.CommandProperty, new Binding("DataContext.TransferPanel.SetFilterCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
                     AncestorType = typeof(Window)
                 }
             });
-            // The tab's Key becomes the command argument, so the command can tell which tab was
+            // The option's Kind becomes the command argument, so the command can tell which tab was
             // chosen.
-            button.Bind(Button.CommandParameterProperty, new Binding("Key"));
+            button.Bind(Button.CommandParameterProperty, new Binding("Kind"));
             button.Padding = new Thickness(10, 4, 10, 4);
             button.Margin = new Thickness(0);
 
@@ -56,7 +56,7 @@ public partial class MainWindow : Window
             var title = new TextBlock();
             title.BeginInit();
             content.Children.Add(title);
-            title.Bind(TextBlock.TextProperty, new Binding("Title"));
+            title.Bind(TextBlock.TextProperty, new Binding("Label"));
             title.FontSize = 12;
             title.VerticalAlignment = VerticalAlignment.Center;
             title.EndInit();
@@ -65,8 +65,8 @@ public partial class MainWindow : Window
             badge.BeginInit();
             content.Children.Add(badge);
             badge.Classes.Add("ftab-badge");
-            // The "err" class follows HasErrors, switching the badge to its error style.
-            badge.BindClass("err", new Binding("HasErrors"), null);
+            // The "err" class follows IsError, switching the badge to its error style.
+            badge.BindClass("err", new Binding("IsError"), null);
             badge.CornerRadius = new CornerRadius(8);
             badge.MinWidth = 15;
             badge.Padding = new Thickness(5, 1);

@@ -11,16 +11,6 @@ namespace S3Lite.App.Views;
 /// </summary>
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-        // The window uses NoChrome, so dragging and the title-bar buttons are wired up here.
-        TitleBar.PointerPressed += OnTitleBarPointerPressed;
-        MinimizeBtn.Click += (_, _) => WindowState = WindowState.Minimized;
-        MaximizeBtn.Click += (_, _) => ToggleMaximize();
-        CloseBtn.Click += (_, _) => Close();
-    }
-
     private void OnTitleBarPointerPressed(object? sender, PointerPressedEventArgs e)
     {
         var point = e.GetCurrentPoint(this);

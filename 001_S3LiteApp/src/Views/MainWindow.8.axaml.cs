@@ -8,6 +8,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace S3Lite.App.Views;
 

@@ -39,7 +39,7 @@ public partial class MainWindow
         // Polls the status rather than awaiting it, because this call has to return a finished
         // stream synchronously. Each poll takes 120 ms, so the 30-minute cap is at most about
         // 15,000 polls.
-        while ((entry.task.Status == TransferStatus.Pending || entry.task.Status == TransferStatus.Running)
+        while ((entry.task.Status == TransferStatus.Queued || entry.task.Status == TransferStatus.InProgress)
                && wait.Elapsed < TimeSpan.FromMinutes(30))
         {
             Thread.Sleep(120);
@@ -102,7 +102,7 @@ public partial class MainWindow
                 while (DateTime.UtcNow < deadline)
                 {
                     if (!dragMap.Values.Any(v =>
-                            v.task.Status == TransferStatus.Pending || v.task.Status == TransferStatus.Running))
+                            v.task.Status == TransferStatus.Queued || v.task.Status == TransferStatus.InProgress))
                     {
                         break;
                     }
@@ -139,12 +139,12 @@ public partial class MainWindow
                     foreach (var kv in dragMap)
                     {
                         var task = kv.Value.task;
-                        if (task.Status == TransferStatus.Pending || task.Status == TransferStatus.Running)
+                        if (task.Status == TransferStatus.Queued || task.Status == TransferStatus.InProgress)
                         {
                             hasActive = true;
                             // Pending tasks are only counted as active and never cancelled here;
                             // they can be cancelled on a later pass once they are Running.
-                            if (!fulfilled.ContainsKey(kv.Key) && task.Status == TransferStatus.Running)
+                            if (!fulfilled.ContainsKey(kv.Key) && task.Status == TransferStatus.InProgress)
                             {
                                 Log.Information("拖出文件被跳过(未索流), 取消下载: {Key}", kv.Key);
                                 App.TransferService.CancelTask(task.Id);

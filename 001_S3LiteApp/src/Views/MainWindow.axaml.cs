@@ -43,6 +43,12 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        // The window uses NoChrome, so dragging and the title-bar buttons are wired up here.
+        TitleBar.PointerPressed += OnTitleBarPointerPressed;
+        MinimizeBtn.Click += (_, _) => WindowState = WindowState.Minimized;
+        MaximizeBtn.Click += (_, _) => ToggleMaximize();
+        CloseBtn.Click += (_, _) => Close();
+        WireCodeBuiltTemplates();
         DataContextChanged += OnDataContextChanged;
         // Clears the drag-out temp folder at startup so files written by an earlier session don't
         // accumulate.
@@ -434,6 +440,12 @@ public partial class MainWindow : Window
         {
             Log.Error(ex, "显示 MCP 错误弹窗失败");
         }
+    }
+
+    private Task<McpPortConflictChoice> OnPortConflictRequested(int port)
+    {
+        // The MCP panel, when open, owns the prompt so it shows above the panel.
+        return CommonDialog.PortConflictAsync(_mcpPanelDialog is { IsVisible: true } panel ? panel : this, port);
     }
 
     private void OnMcpPanelRequested()

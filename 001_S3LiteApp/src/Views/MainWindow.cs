@@ -614,7 +614,7 @@ public partial class MainWindow : Window
                 // Only pending tasks are cancelled here; running ones are left to the cancellation
                 // token.
                 foreach (var kv in dragMap)
-                    if (kv.Value.Task.Status == TransferStatus.Pending)
+                    if (kv.Value.Task.Status == TransferStatus.Queued)
                         App.TransferService.CancelTask(kv.Value.Task.Id);
             }
         }

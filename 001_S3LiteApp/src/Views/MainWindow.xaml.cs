@@ -8,22 +8,15 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using S3Lite.App.Controls;
 using S3Lite.App.ViewModels;
+using Avalonia.Controls.Shapes;
 using Path = Avalonia.Controls.Shapes.Path;
 
 namespace S3Lite.App.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-        // Tunnel routing lets the window see key presses before the focused child control does, so
-        // a text box that marks KeyDown as handled cannot hide shortcuts from OnGlobalKeyDown.
-        AddHandler(KeyDownEvent, OnGlobalKeyDown, RoutingStrategies.Tunnel);
-    }
-
     // Card shown for each saved account in the account list.
-    private Control BuildAccountCard()
+    private Control BuildAccountRow()
     {
         var card = new Border
         {
@@ -82,11 +75,11 @@ public partial class MainWindow : Window
             MaxWidth = 560
         };
         // The bindings are relative paths with no source, so they resolve against the DataContext
-        // that the list gives each card, which needs Account, SearchText, Summary, the status
+        // that the list gives each card, which needs Account, HighlightText, MetaText, the probe
         // members and the commands.
         nameText.Bind(HighlightTextBlock.SourceTextProperty, new Binding("Account.Name"));
         BindResource(nameText, TextBlock.ForegroundProperty, "TextPrimaryBrush");
-        nameText.Bind(HighlightTextBlock.HighlightTextProperty, new Binding("SearchText"));
+        nameText.Bind(HighlightTextBlock.HighlightTextProperty, new Binding("HighlightText"));
         textPanel.Children.Add(nameText);
 
         var endpointText = new HighlightTextBlock
@@ -97,7 +90,7 @@ public partial class MainWindow : Window
         };
         endpointText.Bind(HighlightTextBlock.SourceTextProperty, new Binding("Account.Endpoint"));
         BindResource(endpointText, TextBlock.ForegroundProperty, "TextSecondaryBrush");
-        endpointText.Bind(HighlightTextBlock.HighlightTextProperty, new Binding("SearchText"));
+        endpointText.Bind(HighlightTextBlock.HighlightTextProperty, new Binding("HighlightText"));
         textPanel.Children.Add(endpointText);
 
         var summaryText = new TextBlock
@@ -106,7 +99,7 @@ public partial class MainWindow : Window
             TextTrimming = TextTrimming.CharacterEllipsis,
             MaxWidth = 560
         };
-        summaryText.Bind(TextBlock.TextProperty, new Binding("Summary"));
+        summaryText.Bind(TextBlock.TextProperty, new Binding("MetaText"));
         BindResource(summaryText, TextBlock.ForegroundProperty, "TextTertiaryBrush");
         textPanel.Children.Add(summaryText);
 
@@ -138,16 +131,16 @@ public partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Right,
             VerticalAlignment = VerticalAlignment.Center
         };
-        // When HasStatus is false the badge is hidden but the slot still holds its width.
-        badge.Bind(IsVisibleProperty, new Binding("HasStatus"));
+        // When HasProbe is false the badge is hidden but the slot still holds its width.
+        badge.Bind(IsVisibleProperty, new Binding("HasProbe"));
         BindResource(badge, Border.BackgroundProperty, "SurfaceBrush");
         BindResource(badge, Border.BorderBrushProperty, "BorderBrush");
         badgeSlot.Child = badge;
 
         var badgeText = new TextBlock { FontSize = 11 };
-        badgeText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
-        badgeText.Bind(TextBlock.ForegroundProperty, new Binding("StatusBrush"));
-        badgeText.Bind(ToolTip.TipProperty, new Binding("StatusToolTip"));
+        badgeText.Bind(TextBlock.TextProperty, new Binding("ProbeText"));
+        badgeText.Bind(TextBlock.ForegroundProperty, new Binding("ProbeBrush"));
+        badgeText.Bind(ToolTip.TipProperty, new Binding("ProbeError"));
         badge.Child = badgeText;
 
         var connectButton = new Button
