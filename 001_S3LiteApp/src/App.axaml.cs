@@ -27,36 +27,41 @@ public partial class App : Application
 
     public override void OnFrameworkInitializationCompleted()
     {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+            desktop.MainWindow = CreateMainWindow();
+
+        base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>
+    /// 创建账户服务、传输服务（按偏好设置的并发与限速）与主窗口；窗口关闭前保存标签页会话与窗口位置、尺寸、主题。
+    /// </summary>
+    public MainWindow CreateMainWindow()
+    {
         AccountService = new AccountService();
         var prefs = AccountService.GetPreferences();
         TransferService = new TransferService(prefs.MaxConcurrentTransfers,
             prefs.UploadSpeedLimitKBs * 1024, prefs.DownloadSpeedLimitKBs * 1024);
         ApplyTheme(prefs.Theme);
 
-        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        var viewModel = new MainWindowViewModel(AccountService, TransferService);
+        var window = new MainWindow { DataContext = viewModel };
+        if (prefs.WindowWidth > 0 && prefs.WindowHeight > 0)
         {
-            var viewModel = new MainWindowViewModel(AccountService, TransferService);
-            var window = new MainWindow { DataContext = viewModel };
-            if (prefs.WindowWidth > 0 && prefs.WindowHeight > 0)
-            {
-                window.Width = Math.Max(window.MinWidth, prefs.WindowWidth);
-                window.Height = Math.Max(window.MinHeight, prefs.WindowHeight);
-            }
-            if (prefs.WindowX != 0 || prefs.WindowY != 0)
-            {
-                window.WindowStartupLocation = WindowStartupLocation.Manual;
-                window.Position = new PixelPoint((int)prefs.WindowX, (int)prefs.WindowY);
-            }
-            // 退出前保存标签页会话与窗口位置、尺寸、主题（最大化时保存的是还原前的尺寸之外的当前值）
-            window.Closing += (_, _) =>
-            {
-                viewModel.SaveSessionState();
-                viewModel.SavePreferences(window.Position.X, window.Position.Y, window.Width, window.Height);
-            };
-            desktop.MainWindow = window;
+            window.Width = Math.Max(window.MinWidth, prefs.WindowWidth);
+            window.Height = Math.Max(window.MinHeight, prefs.WindowHeight);
         }
-
-        base.OnFrameworkInitializationCompleted();
+        if (prefs.WindowX != 0 || prefs.WindowY != 0)
+        {
+            window.WindowStartupLocation = WindowStartupLocation.Manual;
+            window.Position = new PixelPoint((int)prefs.WindowX, (int)prefs.WindowY);
+        }
+        window.Closing += (_, _) =>
+        {
+            viewModel.SaveSessionState();
+            viewModel.SavePreferences(window.Position.X, window.Position.Y, window.Width, window.Height);
+        };
+        return window;
     }
 
     /// <summary>切换浅色 / 深色主题（"Light" | "Dark"）。</summary>

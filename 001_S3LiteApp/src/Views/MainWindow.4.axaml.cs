@@ -43,7 +43,7 @@ public partial class MainWindow : Window
         TransferFilterList.ItemsPanel = Panel(XamlClosure_5.Build_23);
         TransferFilterList.ItemTemplate = Item<TransferFilterOption>(XamlClosure_5.Build_24);
         JumpCompletionListRoot.ItemTemplate = Item<string>(XamlClosure_5.Build_28);
-        AccountsPageHost.ContentTemplate = new FuncDataTemplate<AccountsTabViewModel>((_, _) => BuildAccountManagerPanel());
+        AccountsPageHost.DataTemplates.Add(new FuncDataTemplate<AccountsTabViewModel>((_, _) => BuildAccountManagerPanel()));
     }
 
     /// <summary>模板构建方法通过 IRootObjectProvider 取得所属窗口。</summary>
