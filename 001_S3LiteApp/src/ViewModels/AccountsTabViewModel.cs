@@ -268,6 +268,8 @@ public partial class AccountsTabViewModel : WorkspaceTab
         }
 
         OnPropertyChanged(nameof(AccountCountText));
+        // CanProbeAll reads Rows.Count, so the probe button follows the row count.
+        ProbeAllCommand.NotifyCanExecuteChanged();
         RefreshProbeSummary();
         // Filtering runs last because it reads the rebuilt Rows.
         ApplyFilter();

@@ -151,7 +151,10 @@ public partial class MainWindow : Window
 			crumbButton.BindClass("current", new ReflectionBinding("IsCurrent"), null);
 			// The command comes from the window's selected session tab, not from the crumb item,
 			// so crumbs need no reference to their tab.
-			crumbButton.Bind(Button.CommandProperty, new ReflectionBinding("$parent[Window].DataContext.SelectedSessionTab.BreadcrumbNavigateCommand"));
+			crumbButton.Bind(Button.CommandProperty, new ReflectionBinding("DataContext.SelectedSessionTab.BreadcrumbNavigateCommand")
+			{
+				RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
+			});
 			// An empty path passes the crumb item itself as the command parameter.
 			crumbButton.Bind(Button.CommandParameterProperty, new ReflectionBinding());
 			// The Click handler is added alongside the command, so both run on a click.

@@ -67,6 +67,10 @@ public partial class MainWindow : Window
         var previewPanel = this.FindControl<Border>("PreviewPanelBorder");
         if (previewPanel is not null)
             previewPanel.PropertyChanged += OnPreviewPanelPropertyChanged;
+        // The object list is hidden (zero width) outside a bucket, so its columns are re-fitted
+        // whenever the list's grid gets its real size.
+        if (previewPanel?.Parent is Grid objectGrid)
+            objectGrid.SizeChanged += (_, _) => UpdateFileListColumns();
 
         SizeChanged += OnMainWindowSizeChanged;
 

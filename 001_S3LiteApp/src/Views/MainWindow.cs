@@ -452,10 +452,10 @@ public partial class MainWindow : Window
 
         _dragStarted = true;
 
-        // macOS：不走虚拟文件拖出，松手后弹出系统文件夹选择器直接下载到用户选择的目录。
-        if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
+        // macOS / Linux：不走虚拟文件拖出（OLE 仅 Windows 有），松手后弹出系统文件夹选择器直接下载到用户选择的目录。
+        if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {
-            // 显示 macOS 专用提示
+            // 显示非 Windows 平台的提示
             if (this.FindControl<Avalonia.Controls.Border>("DragDownloadTip") is { } macTip)
             {
                 var macText = macTip.FindControl<Avalonia.Controls.TextBlock>("DragDownloadTipText");
@@ -465,7 +465,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        // Windows/Linux：走虚拟文件拖出到 Explorer / 资源管理器
+        // Windows：走虚拟文件拖出到 Explorer / 资源管理器
         if (_viewModel != null)
         {
             // The selection captured at press time wins, because the ListBox may have changed its
@@ -494,8 +494,8 @@ public partial class MainWindow : Window
             dtip.IsVisible = false;
         if (!hadDrag) return;
 
-        // macOS：拖拽结束后弹出系统文件夹选择器，直接下载到用户选择的目录
-        if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
+        // macOS / Linux：拖拽结束后弹出系统文件夹选择器，直接下载到用户选择的目录
+        if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {
             _ = StartDragDownloadAsync();
         }
