@@ -43,6 +43,12 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        // The window uses NoChrome, so dragging and the title-bar buttons are wired up here.
+        TitleBar.PointerPressed += OnTitleBarPointerPressed;
+        MinimizeBtn.Click += (_, _) => WindowState = WindowState.Minimized;
+        MaximizeBtn.Click += (_, _) => ToggleMaximize();
+        CloseBtn.Click += (_, _) => Close();
+        WireCodeBuiltTemplates();
         DataContextChanged += OnDataContextChanged;
         // Clears the drag-out temp folder at startup so files written by an earlier session don't
         // accumulate.
@@ -61,6 +67,10 @@ public partial class MainWindow : Window
         var previewPanel = this.FindControl<Border>("PreviewPanelBorder");
         if (previewPanel is not null)
             previewPanel.PropertyChanged += OnPreviewPanelPropertyChanged;
+        // The object list is hidden (zero width) outside a bucket, so its columns are re-fitted
+        // whenever the list's grid gets its real size.
+        if (previewPanel?.Parent is Grid objectGrid)
+            objectGrid.SizeChanged += (_, _) => UpdateFileListColumns();
 
         SizeChanged += OnMainWindowSizeChanged;
 
@@ -434,6 +444,12 @@ public partial class MainWindow : Window
         {
             Log.Error(ex, "显示 MCP 错误弹窗失败");
         }
+    }
+
+    private Task<McpPortConflictChoice> OnPortConflictRequested(int port)
+    {
+        // The MCP panel, when open, owns the prompt so it shows above the panel.
+        return CommonDialog.PortConflictAsync(_mcpPanelDialog is { IsVisible: true } panel ? panel : this, port);
     }
 
     private void OnMcpPanelRequested()
