@@ -198,6 +198,34 @@ public partial class McpPanelViewModel : ObservableObject
         Feedback = "服务已关闭";
     }
 
+    /// <summary>服务运行中、而保存的端口与启动时的端口不同：端口修改需重启服务才生效。</summary>
+    public bool NeedsRestart => IsEnabled && _startedPort != Port;
+    public bool CanRestart => !IsRestarting;
+    public string RestartButtonText => IsRestarting ? "重启中..." : "重启服务";
+
+    /// <summary>本次服务启动时请求的端口（用于判断是否需要重启）。</summary>
+    private int _startedPort;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanRestart), nameof(RestartButtonText))]
+    private bool _isRestarting;
+
+    [RelayCommand]
+    private async Task Restart()
+    {
+        IsRestarting = true;
+        try
+        {
+            await StopAsync();
+            var ok = await StartAsync();
+            Feedback = ok ? "服务已重启: " + Address : "重启失败（端口被占用或已取消）";
+        }
+        finally
+        {
+            IsRestarting = false;
+        }
+    }
+
     [RelayCommand(CanExecute = nameof(CanTest))]
     private async Task TestConnection()
     {
@@ -297,6 +325,7 @@ public partial class McpPanelViewModel : ObservableObject
         // which sets the flag back to true.
         HasUnsavedChanges = false;
         CaptureSnapshot();
+        OnPropertyChanged(nameof(NeedsRestart));
         Feedback = IsEnabled
             ? (portChanged ? "设置已保存；功能开关已实时生效，端口修改需重启服务后生效" : "设置已保存，已实时更新到运行中的 MCP 服务")
             : "设置已保存，启动 MCP 服务后生效";
@@ -405,6 +434,7 @@ public partial class McpPanelViewModel : ObservableObject
     {
         // Any failure here is treated as a port conflict and the user is prompted. If the user
         // declines, the switch is turned back off.
+        _startedPort = Port;
         var (ok, msg) = await _host.StartAsync(Port);
         if (!ok)
         {
@@ -431,6 +461,7 @@ public partial class McpPanelViewModel : ObservableObject
         SyncServiceSwitch(true);
         IsEnabled = true;
         Address = msg ?? string.Empty;
+        OnPropertyChanged(nameof(NeedsRestart));
         StatusChanged?.Invoke();
         return true;
     }
@@ -442,6 +473,7 @@ public partial class McpPanelViewModel : ObservableObject
         IsEnabled = false;
         // Cleared so CanCopy turns false and the copy commands disable along with IsEnabled.
         Address = string.Empty;
+        OnPropertyChanged(nameof(NeedsRestart));
         StatusChanged?.Invoke();
     }
 
