@@ -21,10 +21,13 @@ public class TransferRulesTests
     [Fact]
     public void RateLimiterSharesOneBudgetAndAppliesLimitChangesLive()
     {
+        // Sleeping can only overshoot, so the budget gives lower bounds that hold on a loaded machine:
+        // two transfers on one limiter share 400 KB/s and need twice the time of one.
         var limiter = new TransferRateLimiter(400_000);
         var one = TimePush(limiter, 1, 200_000);
         var two = TimePush(limiter, 2, 200_000);
-        Assert.True(two > one * 1.5, $"two transfers on one limiter took {two:0.000}s vs {one:0.000}s for one");
+        Assert.True(one >= 0.45, $"one transfer of 200 KB at 400 KB/s took {one:0.000}s");
+        Assert.True(two >= 0.9, $"two transfers of 200 KB sharing 400 KB/s took {two:0.000}s");
 
         limiter.UpdateLimit(0);
         var unlimited = TimePush(limiter, 1, 200_000);
