@@ -17,6 +17,8 @@ public partial class App : Application
 {
     public static AccountService AccountService { get; private set; } = null!;
     public static TransferService TransferService { get; private set; } = null!;
+    /// <summary>CreateMainWindow 建的主窗口（无桌面生命周期时剪贴板按它找）。</summary>
+    public static MainWindow? MainWindowInstance { get; private set; }
 
     public override void Initialize()
     {
@@ -46,6 +48,7 @@ public partial class App : Application
 
         var viewModel = new MainWindowViewModel(AccountService, TransferService);
         var window = new MainWindow { DataContext = viewModel };
+        MainWindowInstance = window;
         if (prefs.WindowWidth > 0 && prefs.WindowHeight > 0)
         {
             window.Width = Math.Max(window.MinWidth, prefs.WindowWidth);

@@ -17,7 +17,7 @@ public static class ClipboardHelper
             try
             {
                 var clipboard = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)
-                    ?.MainWindow?.Clipboard;
+                    ?.MainWindow?.Clipboard ?? App.MainWindowInstance?.Clipboard;
                 if (clipboard is null) return;
                 var item = new DataTransferItem();
                 item.SetText(text);
