@@ -149,12 +149,12 @@ public partial class McpPanelDialog : Window
         BindPath(serviceSwitch, ToggleButton.IsCheckedProperty, "IsServiceSwitch");
 
         var restartLabel = new TextBlock();
-        BindPath(restartLabel, TextBlock.TextProperty, "RestartButtonText");
-        var restartButton = ActionButton("soft", "IconRefresh", restartLabel, "RestartCommand", new Thickness(14, 7), 6);
-        // Restart appears only when a pending change needs it, for example a port edit. CanRestart
-        // separately greys it out while shown.
-        BindPath(restartButton, Visual.IsVisibleProperty, "NeedsRestart");
-        BindPath(restartButton, InputElement.IsEnabledProperty, "CanRestart");
+        BindPath(restartLabel, TextBlock.TextProperty, "TestButtonText");
+        var restartButton = ActionButton("soft", "IconRefresh", restartLabel, "TestConnectionCommand", new Thickness(14, 7), 6);
+        // The connection test appears only while the service runs. CanTest separately greys it out
+        // while a test is in flight.
+        BindPath(restartButton, Visual.IsVisibleProperty, "IsEnabled");
+        BindPath(restartButton, InputElement.IsEnabledProperty, "CanTest");
 
         var saveButton = ActionButton("primary", "IconCheck", new TextBlock { Text = "保存" }, "SaveCommand", new Thickness(14, 7), 6);
         // Save is shown only while there are unsaved edits.

@@ -20,7 +20,7 @@ public interface IMcpPanelHost
     /// </summary>
     Task<(bool Success, string? Url)> StartAsync(int port);
     Task StopAsync();
-    Task<string> TestConnectionAsync();
+    Task<string?> TestConnectionAsync();
 
     McpFeatureOptions GetFeatureOptions();
     void SaveFeatureOptions(McpFeatureOptions options);

@@ -23,7 +23,7 @@ public partial class McpPanelViewModel : ObservableObject
     private bool _isEnabled;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanTest), nameof(IsTestingText))]
+    [NotifyPropertyChangedFor(nameof(CanTest), nameof(IsTestingText), nameof(TestButtonText))]
     [NotifyCanExecuteChangedFor(nameof(TestConnectionCommand))]
     private bool _isTesting;
 
@@ -154,9 +154,11 @@ public partial class McpPanelViewModel : ObservableObject
     {
         try
         {
-            // ProcessPath can be null, so the bare executable name is used for the stdio config in
-            // that case.
-            return Environment.ProcessPath ?? "S3Lite.App.exe";
+            // The app's own executable beside its assembly: started as `dotnet S3Lite.App.dll`
+            // ProcessPath is dotnet itself. Without one, ProcessPath, and failing that the bare
+            // executable name, is used for the stdio config.
+            var exe = System.IO.Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "S3Lite.App.exe" : "S3Lite.App");
+            return System.IO.File.Exists(exe) ? exe : Environment.ProcessPath ?? "S3Lite.App.exe";
         }
         catch
         {
@@ -403,27 +405,46 @@ public partial class McpPanelViewModel : ObservableObject
 
     public async Task<bool> StartAsync()
     {
-        // Any failure here is treated as a port conflict and the user is prompted. If the user
-        // declines, the switch is turned back off.
-        var (ok, msg) = await _host.StartAsync(Port);
-        if (!ok)
+        // A failed start (false) is treated as a port conflict and the user is prompted. If the
+        // user declines, the switch is turned back off; an exception is reported as an error.
+        bool ok;
+        string? msg;
+        try
         {
-            var choice = await _portConflictPrompt();
-            if (choice == McpPortConflictChoice.AutoAssign)
+            (ok, msg) = await _host.StartAsync(Port);
+            if (!ok)
             {
-                (ok, msg) = await _host.StartAsync(0);
-                if (!ok)
+                var choice = await _portConflictPrompt();
+                if (choice == McpPortConflictChoice.AutoAssign)
                 {
-                    ErrorOccurred?.Invoke("MCP 服务启动失败：自动分配端口也失败");
+                    (ok, msg) = await _host.StartAsync(0);
+                    if (!ok)
+                    {
+                        return StartFailed("MCP 服务启动失败：自动分配端口也失败");
+                    }
+                    // 自动分配到的端口写回面板（不算未保存的修改），StatusChanged 时存入偏好
+                    Port = new Uri(msg!).Port;
+                    var unsaved = HasUnsavedChanges;
+                    PortText = Port.ToString();
+                    HasUnsavedChanges = unsaved;
+                }
+                else
+                {
+                    if (choice == McpPortConflictChoice.ChangePort)
+                    {
+                        Feedback = $"端口 {Port} 已被占用：请在「端口设置」中输入新端口，保存后重新开启服务";
+                    }
                     SyncServiceSwitch(false);
                     return false;
                 }
             }
-            else
-            {
-                SyncServiceSwitch(false);
-                return false;
-            }
+        }
+        catch (Exception ex)
+        {
+            // A start that throws at once fails inside the switch's own binding write, where
+            // resetting the switch would not reach the control; the reset runs after it.
+            await Task.Yield();
+            return StartFailed("MCP 服务启动失败：" + ex.Message);
         }
 
         // The switch is synced under the guard before IsEnabled changes, so the toggle handler
@@ -433,6 +454,15 @@ public partial class McpPanelViewModel : ObservableObject
         Address = msg ?? string.Empty;
         StatusChanged?.Invoke();
         return true;
+    }
+
+    /// <summary>启动出错：面板提示并经 ErrorOccurred 上报，开关复位。</summary>
+    private bool StartFailed(string message)
+    {
+        Feedback = message;
+        ErrorOccurred?.Invoke(message);
+        SyncServiceSwitch(false);
+        return false;
     }
 
     public async Task StopAsync()

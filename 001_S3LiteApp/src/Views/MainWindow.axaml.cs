@@ -438,7 +438,8 @@ public partial class MainWindow : Window
     {
         try
         {
-            await CommonDialog.InfoAsync(this, "MCP 服务", message);
+            // Like the port prompt, the error shows above the MCP panel when it is open.
+            await CommonDialog.InfoAsync(_mcpPanelDialog is { IsVisible: true } panel ? panel : this, "MCP 服务", message);
         }
         catch (Exception ex)
         {
