@@ -518,7 +518,8 @@ public partial class PreviewPanelViewModel : ObservableObject, IDisposable
 
                 case "binary":
                     await LoadImageAsync(meta).ConfigureAwait(false);
-                    if (Image == null && string.IsNullOrEmpty(ErrorText))
+                    // LoadImageAsync reports any non-image result as "不支持"; a binary gets its own text.
+                    if (Image == null && (string.IsNullOrEmpty(ErrorText) || TypeCategory == "不支持"))
                     {
                         ErrorText = "此文件为二进制文件，暂不支持预览";
                         TypeBadge = "二进制文件";
@@ -619,6 +620,8 @@ public partial class PreviewPanelViewModel : ObservableObject, IDisposable
         if (IsImageType(CurrentItem))
         {
             var meta = await GetMetaCachedAsync(_s3, _bucket, item.Key).ConfigureAwait(false);
+            // The selection may have moved on during the metadata fetch; a late hit is dropped.
+            if (CurrentItem != item) return;
             _meta = meta;
             // The hot cache is consulted only for sizes within the image limit. Zero-byte or
             // oversized images go straight to LoadImageAsync, which reports them.
@@ -632,6 +635,7 @@ public partial class PreviewPanelViewModel : ObservableObject, IDisposable
         if (IsTextType(CurrentItem))
         {
             var meta = await GetMetaCachedAsync(_s3, _bucket, item.Key).ConfigureAwait(false);
+            if (CurrentItem != item) return;
             _meta = meta;
             if (meta.Size > 0 && meta.Size <= MaxPrettyBytes
                 && _cache.TryGet(CacheTabId, _bucket, item.Key, meta.Size, meta.LastModified, 0, out var textBytes) && textBytes != null)

@@ -85,6 +85,8 @@ public partial class MainWindow : Window
         AddHandler(InputElement.PointerPressedEvent, OnObjectItemPointerPressed, RoutingStrategies.Tunnel, handledEventsToo: true);
         AddHandler(InputElement.PointerMovedEvent, OnWindowPointerMoved, RoutingStrategies.Tunnel, handledEventsToo: true);
         AddHandler(InputElement.PointerReleasedEvent, OnWindowPointerReleased, RoutingStrategies.Tunnel, handledEventsToo: true);
+        // Tunnel routing lets the wheel zoom the preview image before the ScrollViewer scrolls it.
+        PreviewImageScroller.AddHandler(InputElement.PointerWheelChangedEvent, OnPreviewImageWheel, RoutingStrategies.Tunnel);
 
         Activated += (_, _) => _viewModel?.SetWindowActive(true);
         Deactivated += (_, _) => _viewModel?.SetWindowActive(false);
