@@ -10,11 +10,11 @@ using S3Lite.App.ViewModels;
 
 namespace S3Lite.Tests;
 
-/// <summary>The app's own App class on the headless platform (Program starts it on the desktop one).</summary>
+/// <summary>The app's own App class on the headless platform (Program starts it on the desktop one); Skia decodes images.</summary>
 public static class HeadlessApp
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<S3Lite.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<S3Lite.App.App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
 
 /// <summary>Runs alone, after the parallel tests: it points XDG_CONFIG_HOME at an empty folder for its run.</summary>
