@@ -18,7 +18,7 @@ public partial class MainWindow
 {
     private void OnLinkPointerPressed(object? sender, Avalonia.Input.PointerPressedEventArgs e)
     {
-        OpenUrl("https://www.product-site.example/product/s3lite/");
+        OpenUrl(MainWindowViewModel.ProductPageUrl);
     }
 
     private void OnExternalLinkRequested(string url)
