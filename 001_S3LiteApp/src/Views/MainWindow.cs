@@ -223,7 +223,7 @@ public partial class MainWindow : Window
             if (folders.Count == 0) return;
 
             var path = folders[0].Path.LocalPath;
-            vm.SelectedSessionTab.HandleDownloadPath(path);
+            await vm.SelectedSessionTab.HandleDownloadPath(path);
         }
         catch (Exception ex)
         {
@@ -372,6 +372,8 @@ public partial class MainWindow : Window
         {
             if (DataContext is not MainWindowViewModel vm || vm.SelectedSessionTab == null) return;
             if (!HasFileDrop(e)) return;
+            // 列表上的放下会继续冒泡到会话页的同一处理器：标记已处理，只上传一次
+            e.Handled = true;
 
             var paths = GetDroppedFilePaths(e);
             if (paths != null && paths.Length > 0)
