@@ -111,6 +111,11 @@ public partial class MainWindow
                     CopyTipText.Text = message;
                 }
                 CopyTipBorder.IsVisible = true;
+                // 靠近窗口右缘的按钮（复制路径）把提示左移，整条提示留在窗口内
+                CopyTipBorder.Measure(Avalonia.Size.Infinity);
+                var maxLeft = Bounds.Width - CopyTipBorder.DesiredSize.Width - 8;
+                if (Avalonia.Controls.Canvas.GetLeft(CopyTipBorder) > maxLeft)
+                    Avalonia.Controls.Canvas.SetLeft(CopyTipBorder, Math.Max(0, maxLeft));
                 // Hides the tip after 1.5 s. Each call starts its own timer, so an earlier timer
                 // can hide a newer tip early.
                 Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(async () =>
