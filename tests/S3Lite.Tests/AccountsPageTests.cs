@@ -25,9 +25,9 @@ public class AccountsPageTests
         foreach (var a in accounts) S3Lite.App.App.AccountService.AddAccount(a);
         window.Show();
         var vm = (MainWindowViewModel)window.DataContext!;
-        await UntilAsync(() => vm.Tabs.Count > 0);
+        await UiWait.Until(() => vm.Tabs.Count > 0);
         var page = vm.OpenAccountsTab();
-        await UntilAsync(() => Cards(window).Count() == accounts.Length);
+        await UiWait.Until(() => Cards(window).Count() == accounts.Length);
         return (window, vm, page);
     }
 
@@ -35,16 +35,6 @@ public class AccountsPageTests
     {
         window.Close();
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TestEnvironment.ConfigHome);
-    }
-
-    private static async Task UntilAsync(Func<bool> done)
-    {
-        for (int i = 0; i < 300 && !done(); i++)
-        {
-            await Task.Delay(50);
-            Dispatcher.UIThread.RunJobs();
-        }
-        Assert.True(done());
     }
 
     private static S3Account Account(string name, string endpoint) =>
@@ -87,7 +77,7 @@ public class AccountsPageTests
 
     private static async Task<T> DialogAsync<T>(Window owner) where T : Window
     {
-        await UntilAsync(() => owner.OwnedWindows.OfType<T>().Any(d => d.IsVisible));
+        await UiWait.Until(() => owner.OwnedWindows.OfType<T>().Any(d => d.IsVisible));
         var dialog = owner.OwnedWindows.OfType<T>().Single(d => d.IsVisible);
         Dispatcher.UIThread.RunJobs();
         return dialog;
@@ -116,7 +106,7 @@ public class AccountsPageTests
         d.SkipSslVerification = true;
         d.ProxyUrl = "http://127.0.0.1:8";
         Click(ButtonFor(dialog, d.SaveCommand));
-        await UntilAsync(() => !dialog.IsVisible && page.Rows.Count == 1);
+        await UiWait.Until(() => !dialog.IsVisible && page.Rows.Count == 1);
 
         Assert.Single(Cards(window));
         var stored = S3Lite.App.App.AccountService.GetAccounts().Single();
@@ -140,16 +130,16 @@ public class AccountsPageTests
         (d.Name, d.Endpoint, d.AccessKey, d.SecretKey) = ("t", url, "test", "test");
 
         Click(ButtonFor(dialog, d.TestConnectionCommand));
-        await UntilAsync(() => d.TestResult is not null && !d.IsTesting);
+        await UiWait.Until(() => d.TestResult is not null && !d.IsTesting);
         Assert.Equal("连接成功!", d.TestResult);
 
         d.Endpoint = DeadEndpoint();
         Click(ButtonFor(dialog, d.TestConnectionCommand));
-        await UntilAsync(() => d.TestResult is not null && !d.IsTesting);
+        await UiWait.Until(() => d.TestResult is not null && !d.IsTesting);
         Assert.StartsWith("连接失败", d.TestResult);
 
         Click(ButtonFor(dialog, d.CancelCommand));
-        await UntilAsync(() => !dialog.IsVisible);
+        await UiWait.Until(() => !dialog.IsVisible);
         Assert.Empty(page.Rows);
         Close(window);
     }
@@ -166,7 +156,7 @@ public class AccountsPageTests
         Assert.Equal(("编辑S3账户", "acc-a"), (d.Title, d.Name));
         d.Name = "acc-b";
         Click(ButtonFor(dialog, d.SaveCommand));
-        await UntilAsync(() => !dialog.IsVisible && Cards(window).Any(c => ((AccountRowViewModel)c.DataContext!).Account.Name == "acc-b"));
+        await UiWait.Until(() => !dialog.IsVisible && Cards(window).Any(c => ((AccountRowViewModel)c.DataContext!).Account.Name == "acc-b"));
         Assert.Equal("acc-b", S3Lite.App.App.AccountService.GetAccounts().Single().Name);
 
         // A double click on the card (not on its buttons) opens the editor too.
@@ -177,7 +167,7 @@ public class AccountsPageTests
         dialog.Close();
 
         Click(ButtonFor(Card(window, "acc-b"), page.Rows.Single().DuplicateCommand));
-        await UntilAsync(() => Cards(window).Count() == 2);
+        await UiWait.Until(() => Cards(window).Count() == 2);
         Assert.Equal(new[] { "acc-b", "acc-b-副本" }, S3Lite.App.App.AccountService.GetAccounts().Select(a => a.Name).Order());
 
         Click(ButtonFor(Card(window, "acc-b"), page.Rows.Single(r => r.Account.Name == "acc-b").CopyInfoCommand));
@@ -199,21 +189,21 @@ public class AccountsPageTests
         var (window, vm, page) = await OpenPageAsync(Account("del-me", url));
         vm.CreateTabAndConnect(page.Rows.Single().Account);
         var session = vm.SelectedSessionTab!;
-        await UntilAsync(() => session.IsConnected);
+        await UiWait.Until(() => session.IsConnected);
         vm.OpenAccountsTab();
-        await UntilAsync(() => Cards(window).Any());
+        await UiWait.Until(() => Cards(window).Any());
 
         // Cancel keeps it; confirm deletes it.
         Click(ButtonFor(Card(window, "del-me"), page.Rows.Single().DeleteCommand));
         var confirm = await DialogAsync<Window>(window);
         Click(ButtonWithText(confirm, "取消"));
-        await UntilAsync(() => !confirm.IsVisible);
+        await UiWait.Until(() => !confirm.IsVisible);
         Assert.Single(page.Rows);
 
         Click(ButtonFor(Card(window, "del-me"), page.Rows.Single().DeleteCommand));
         confirm = await DialogAsync<Window>(window);
         Click(ButtonWithText(confirm, "删除"));
-        await UntilAsync(() => page.Rows.Count == 0 && !session.IsConnected);
+        await UiWait.Until(() => page.Rows.Count == 0 && !session.IsConnected);
         Assert.Empty(S3Lite.App.App.AccountService.GetAccounts());
         Assert.Null(session.CurrentAccount);
         Close(window);
@@ -226,7 +216,7 @@ public class AccountsPageTests
         var (window, _, page) = await OpenPageAsync(Account("up", url), Account("down", DeadEndpoint()));
 
         Click(ButtonFor(window, page.ProbeAllCommand));
-        await UntilAsync(() => page.Rows.All(r => r.ProbeState is ProbeState.Reachable or ProbeState.Unreachable) && !page.IsProbing);
+        await UiWait.Until(() => page.Rows.All(r => r.ProbeState is ProbeState.Reachable or ProbeState.Unreachable) && !page.IsProbing);
 
         string Badge(string name) => Card(window, name).GetVisualDescendants().OfType<TextBlock>()
             .Single(t => t.IsEffectivelyVisible && t.Text is "可联通" or "不可联通").Text!;
@@ -244,12 +234,12 @@ public class AccountsPageTests
         var search = window.GetVisualDescendants().OfType<TextBox>().Single(t => t.IsEffectivelyVisible && t.PlaceholderText == "搜索账户名称或地址...");
 
         search.Text = "ALP";
-        await UntilAsync(() => Cards(window).Count() == 1);
+        await UiWait.Until(() => Cards(window).Count() == 1);
         var name = Card(window, "alpha").GetVisualDescendants().OfType<HighlightTextBlock>().First();
         Assert.Equal(("alpha", "ALP"), (name.SourceText, name.HighlightText));
 
         Click(ButtonFor(window, page.ClearSearchCommand));
-        await UntilAsync(() => Cards(window).Count() == 2);
+        await UiWait.Until(() => Cards(window).Count() == 2);
         Assert.True(string.IsNullOrEmpty(search.Text));
         Close(window);
     }
@@ -263,7 +253,7 @@ public class AccountsPageTests
         var before = vm.Tabs.ToList();
 
         Click(ButtonFor(Card(window, "go"), row.ConnectCommand));
-        await UntilAsync(() => vm.SelectedSessionTab?.IsConnected == true);
+        await UiWait.Until(() => vm.SelectedSessionTab?.IsConnected == true);
         Assert.DoesNotContain(vm.SelectedSessionTab, before);
         Assert.Equal(row.Account.Id, vm.SelectedSessionTab!.CurrentAccount!.Id);
         Close(window);

@@ -17,6 +17,21 @@ public static class HeadlessApp
         AppBuilder.Configure<S3Lite.App.App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
 
+public static class UiWait
+{
+    /// <summary>Runs the UI thread's jobs until the condition holds; fails after a minute.</summary>
+    public static async Task Until(Func<bool> condition, string what = "timed out")
+    {
+        var end = DateTime.UtcNow.AddSeconds(60);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < end, what);
+            await Task.Delay(25);
+            Dispatcher.UIThread.RunJobs();
+        }
+    }
+}
+
 /// <summary>Runs alone, after the parallel tests: it points XDG_CONFIG_HOME at an empty folder for its run.</summary>
 [CollectionDefinition(nameof(UiCollection), DisableParallelization = true)]
 public class UiCollection;
@@ -37,16 +52,9 @@ public class AppStartupTests
         var vm = (MainWindowViewModel)window.DataContext!;
 
         // The view model opens its first tab after the window has loaded; wait for the accounts page.
-        TextBox? search = null;
-        for (int i = 0; i < 200 && search is null; i++)
-        {
-            await Task.Delay(50);
-            Dispatcher.UIThread.RunJobs();
-            search = window.GetVisualDescendants().OfType<TextBox>()
-                .FirstOrDefault(t => t.IsEffectivelyVisible && t.PlaceholderText == "搜索账户名称或地址...");
-        }
+        await UiWait.Until(() => window.GetVisualDescendants().OfType<TextBox>()
+            .Any(t => t.IsEffectivelyVisible && t.PlaceholderText == "搜索账户名称或地址..."));
 
-        Assert.NotNull(search);
         Assert.IsType<AccountsTabViewModel>(vm.SelectedTab);
         Assert.Null(vm.SelectedSessionTab);
         Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), t => t.IsEffectivelyVisible && t.Text == "账户管理");

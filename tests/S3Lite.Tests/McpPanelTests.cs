@@ -50,7 +50,7 @@ public class McpPanelTests
         var vm = (MainWindowViewModel)window.DataContext!;
 
         Click(window.GetVisualDescendants().OfType<Button>().Single(b => b.Command == vm.OpenMcpPanelCommand));
-        await WaitUntil(() => window.OwnedWindows.OfType<McpPanelDialog>().Any());
+        await UiWait.Until(() => window.OwnedWindows.OfType<McpPanelDialog>().Any());
         return new Ui(window, vm, window.OwnedWindows.OfType<McpPanelDialog>().Single(), config);
     }
 
@@ -79,20 +79,10 @@ public class McpPanelTests
         Dispatcher.UIThread.RunJobs();
     }
 
-    private static async Task WaitUntil(Func<bool> condition)
-    {
-        for (int i = 0; i < 600 && !condition(); i++)
-        {
-            await Task.Delay(25);
-            Dispatcher.UIThread.RunJobs();
-        }
-        Assert.True(condition());
-    }
-
     /// <summary>The dialog the panel opened over itself (port conflict, save prompt, error).</summary>
     private static async Task<Window> DialogOverAsync(Window owner)
     {
-        await WaitUntil(() => owner.OwnedWindows.Any(w => w.IsVisible));
+        await UiWait.Until(() => owner.OwnedWindows.Any(w => w.IsVisible));
         return owner.OwnedWindows.Single(w => w.IsVisible);
     }
 
@@ -120,7 +110,7 @@ public class McpPanelTests
         var url = $"http://127.0.0.1:{port}/mcp";
 
         Click(ui.Switch);
-        await WaitUntil(() => ui.Mcp.IsEnabled);
+        await UiWait.Until(() => ui.Mcp.IsEnabled);
         Assert.True(McpPortManager.IsPortInUse(port));
         Assert.Contains(ui.Panel.GetVisualDescendants().OfType<TextBox>(), t => t.Text == url);
         // Title bar: tooltip with the address and a green dot.
@@ -129,14 +119,14 @@ public class McpPanelTests
         Assert.Equal(Color.Parse("#22c55e"), ((ISolidColorBrush)mcpButton.GetVisualDescendants().OfType<Avalonia.Controls.Shapes.Ellipse>().Single().Fill!).Color);
 
         Click(ui.Copy(0));
-        await WaitUntil(() => ui.Mcp.Feedback == "已复制连接地址，粘贴到 AI 客户端即可");
+        await UiWait.Until(() => ui.Mcp.Feedback == "已复制连接地址，粘贴到 AI 客户端即可");
         Assert.Equal(url, await ui.Panel.Clipboard!.TryGetTextAsync());
 
         Click(Buttons(ui.Panel, "测试连接").Single());
-        await WaitUntil(() => ui.Mcp.Feedback == "连接正常");
+        await UiWait.Until(() => ui.Mcp.Feedback == "连接正常");
 
         Click(ui.Switch);
-        await WaitUntil(() => !ui.Mcp.IsEnabled);
+        await UiWait.Until(() => !ui.Mcp.IsEnabled);
         Assert.False(McpPortManager.IsPortInUse(port));
         Assert.Contains("已关闭", ToolTip.GetTip(mcpButton) as string);
         await CloseAsync(ui);
@@ -153,29 +143,29 @@ public class McpPanelTests
         // Cancel: the service stays off.
         Click(ui.Switch);
         Click(Buttons(await DialogOverAsync(ui.Panel), "取消").Single());
-        await WaitUntil(() => ui.Switch.IsChecked == false);
+        await UiWait.Until(() => ui.Switch.IsChecked == false);
         Assert.False(ui.Mcp.IsEnabled);
 
         // Change: the user types another port in the panel, saves and switches on again.
         Click(ui.Switch);
         Click(Buttons(await DialogOverAsync(ui.Panel), "更改端口").Single());
-        await WaitUntil(() => ui.Switch.IsChecked == false);
+        await UiWait.Until(() => ui.Switch.IsChecked == false);
         Assert.Contains("端口设置", ui.Mcp.Feedback);
         var typed = FreePort();
         ui.PortBox.Text = typed.ToString();
         Click(Buttons(ui.Panel, "保存").Single());
         Click(ui.Switch);
-        await WaitUntil(() => ui.Mcp.IsEnabled);
+        await UiWait.Until(() => ui.Mcp.IsEnabled);
         Assert.Equal($"http://127.0.0.1:{typed}/mcp", ui.Mcp.Address);
 
         // Auto-assign: back on the taken port, the prompt's auto-assign starts on a free port and saves it.
         Click(ui.Switch);
-        await WaitUntil(() => !ui.Mcp.IsEnabled);
+        await UiWait.Until(() => !ui.Mcp.IsEnabled);
         ui.PortBox.Text = takenPort.ToString();
         Click(Buttons(ui.Panel, "保存").Single());
         Click(ui.Switch);
         Click(Buttons(await DialogOverAsync(ui.Panel), "自动分配").Single());
-        await WaitUntil(() => ui.Mcp.IsEnabled);
+        await UiWait.Until(() => ui.Mcp.IsEnabled);
         var assigned = new Uri(ui.Mcp.Address).Port;
         Assert.NotEqual(takenPort, assigned);
         Assert.Equal(assigned.ToString(), ui.PortBox.Text);
@@ -189,7 +179,7 @@ public class McpPanelTests
     {
         var ui = await OpenPanelAsync(FreePort());
         Click(ui.Switch);
-        await WaitUntil(() => ui.Mcp.IsEnabled);
+        await UiWait.Until(() => ui.Mcp.IsEnabled);
         await using var client = await ConnectAsync(ui.Mcp.Address);
         Assert.DoesNotContain("account.delete", await ToolNamesAsync(client));
         Assert.Contains("bucket.list", await ToolNamesAsync(client));
@@ -208,11 +198,11 @@ public class McpPanelTests
         Click(Row("AccountDelete"));
         Click(Buttons(ui.Panel, "关闭").Single());
         Click(Buttons(await DialogOverAsync(ui.Panel), "取消").Single());
-        await WaitUntil(() => ui.Panel.OwnedWindows.Count == 0);
+        await UiWait.Until(() => ui.Panel.OwnedWindows.Count == 0);
         Assert.True(ui.Panel.IsVisible);
         Click(Buttons(ui.Panel, "关闭").Single());
         Click(Buttons(await DialogOverAsync(ui.Panel), "不保存").Single());
-        await WaitUntil(() => !ui.Panel.IsVisible);
+        await UiWait.Until(() => !ui.Panel.IsVisible);
         Assert.True(ui.Mcp.FeatureItems.Single(i => i.Key == "AccountDelete").IsEnabled);
         Assert.Contains("account.delete", await ToolNamesAsync(client));
         await CloseAsync(ui);
@@ -223,17 +213,17 @@ public class McpPanelTests
     {
         var ui = await OpenPanelAsync(FreePort());
         Click(ui.Switch);
-        await WaitUntil(() => ui.Mcp.IsEnabled);
+        await UiWait.Until(() => ui.Mcp.IsEnabled);
 
         Click(ui.Copy(1));
-        await WaitUntil(() => ui.Mcp.Feedback?.StartsWith("HTTP 配置") == true);
+        await UiWait.Until(() => ui.Mcp.Feedback?.StartsWith("HTTP 配置") == true);
         var http = JsonNode.Parse((await ui.Panel.Clipboard!.TryGetTextAsync())!)!["mcpServers"]!["s3lite"]!;
         string[] httpTools;
         await using (var client = await ConnectAsync(http["url"]!.GetValue<string>()))
             httpTools = await ToolNamesAsync(client);
 
         Click(ui.Copy(2));
-        await WaitUntil(() => ui.Mcp.Feedback?.StartsWith("stdio 配置") == true);
+        await UiWait.Until(() => ui.Mcp.Feedback?.StartsWith("stdio 配置") == true);
         var stdio = JsonNode.Parse((await ui.Panel.Clipboard!.TryGetTextAsync())!)!["mcpServers"]!["s3lite"]!;
         await CloseAsync(ui);
 

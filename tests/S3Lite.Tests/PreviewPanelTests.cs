@@ -30,15 +30,15 @@ public class PreviewPanelTests
             p => p.TextInitialBytes = 1000);
 
         await s.SelectAsync("hello.txt");
-        await Until(() => s.Preview.TextContent == "你好, S3Lite!\n");
+        await UiWait.Until(() => s.Preview.TextContent == "你好, S3Lite!\n");
         Assert.True(s.PanelBorder.IsVisible);
 
         await s.SelectAsync("big.log");
-        await Until(() => s.Preview.HasMore);
+        await UiWait.Until(() => s.Preview.HasMore);
         Assert.StartsWith(s.Preview.TextContent, big);
         Assert.True(s.Preview.TextContent.Length < big.Length);
         await s.Preview.LoadMoreCommand.ExecuteAsync(null);
-        await Until(() => !s.Preview.HasMore);
+        await UiWait.Until(() => !s.Preview.HasMore);
         Assert.Equal(big, s.Preview.TextContent);
     }
 
@@ -48,7 +48,7 @@ public class PreviewPanelTests
         const string raw = "{\"name\":\"S3Lite\",\"tags\":[\"a\"]}";
         await using var s = await PanelSession.OpenAsync(new() { ["data.json"] = U(raw) });
         await s.SelectAsync("data.json");
-        await Until(() => s.Preview.TextContent == raw);
+        await UiWait.Until(() => s.Preview.TextContent == raw);
         Assert.True(s.Preview.CanPretty);
 
         await s.Preview.PrettyCommand.ExecuteAsync(null);
@@ -82,7 +82,7 @@ public class PreviewPanelTests
         });
         var p = s.Preview;
         await s.SelectAsync("pic.png");
-        await Until(() => p.Image != null);
+        await UiWait.Until(() => p.Image != null);
         Assert.Equal(("800 × 600", "图片"), (p.ImageInfo, p.TypeBadge));
 
         var fit = p.ZoomFactor;
@@ -106,10 +106,10 @@ public class PreviewPanelTests
         Assert.Equal(1.0, p.ZoomFactor, 6);
 
         await s.SelectAsync("photo.jpg");
-        await Until(() => p.ImageInfo == "320 × 200");
+        await UiWait.Until(() => p.ImageInfo == "320 × 200");
         Assert.Equal("图片", p.TypeBadge);
         await s.SelectAsync("anim.gif");
-        await Until(() => p.ImageInfo == "4 × 3");
+        await UiWait.Until(() => p.ImageInfo == "4 × 3");
         Assert.True(p.IsAnimatedGif);
         Assert.Equal("GIF 动图", p.TypeBadge);
     }
@@ -123,10 +123,10 @@ public class PreviewPanelTests
             ["notes.xyz"] = Encoding.Latin1.GetBytes("Caf\u00e9 cr\u00e8me br\u00fbl\u00e9e, na\u00efve fa\u00e7ade"),
         });
         await s.SelectAsync("archive.zip");
-        await Until(() => s.Preview.ErrorText != null);
+        await UiWait.Until(() => s.Preview.ErrorText != null);
         Assert.Equal(("此文件为二进制文件，暂不支持预览", "二进制文件"), (s.Preview.ErrorText, s.Preview.TypeBadge));
         await s.SelectAsync("notes.xyz");
-        await Until(() => s.Preview.ErrorText != null);
+        await UiWait.Until(() => s.Preview.ErrorText != null);
         Assert.Equal(("此文件类型不支持预览", "不支持"), (s.Preview.ErrorText, s.Preview.TypeBadge));
     }
 
@@ -135,13 +135,13 @@ public class PreviewPanelTests
     {
         await using var s = await PanelSession.OpenAsync(new() { ["a.txt"] = U("aaaa"), ["b.txt"] = U("bbbbbb") });
         await s.SelectAsync("a.txt", "b.txt");
-        await Until(() => s.Preview.IsSelectionMode);
+        await UiWait.Until(() => s.Preview.IsSelectionMode);
         Assert.Equal("已选 2 个文件 · 共 10 B", s.Preview.SelectionSummary);
         Assert.True(s.PanelBorder.IsVisible);
 
         // The splitter dragged 100 px to the left widens the panel by as much.
         var grid = (Grid)s.PanelBorder.Parent!;
-        await Until(() => s.PanelBorder.Bounds.Width > 0);
+        await UiWait.Until(() => s.PanelBorder.Bounds.Width > 0);
         var before = s.PanelBorder.Width;
         Assert.Equal(Math.Max(360, grid.Bounds.Width * 0.55), before, 0); // opened at 55 % of the list area
         var splitter = grid.Children.OfType<GridSplitter>().Single();
@@ -156,10 +156,10 @@ public class PreviewPanelTests
         // A wider window keeps the panel's share of the width.
         var ratio = s.PanelBorder.Width / grid.Bounds.Width;
         s.Window.Width += 300;
-        await Until(() => Math.Abs(s.PanelBorder.Width / grid.Bounds.Width - ratio) < 0.01 && s.PanelBorder.Width > before + 150);
+        await UiWait.Until(() => Math.Abs(s.PanelBorder.Width / grid.Bounds.Width - ratio) < 0.01 && s.PanelBorder.Width > before + 150);
 
         s.Preview.CloseCommand.Execute(null);
-        await Until(() => !s.PanelBorder.IsVisible);
+        await UiWait.Until(() => !s.PanelBorder.IsVisible);
     }
 
     [AvaloniaFact]
@@ -168,7 +168,7 @@ public class PreviewPanelTests
         await using var s = await PanelSession.OpenAsync(new() { ["gone.txt"] = U("soon deleted") });
         await s.S3.DeleteObjectAsync(s.Bucket, "gone.txt");
         await s.SelectAsync("gone.txt");
-        await Until(() => s.Preview.ErrorText != null);
+        await UiWait.Until(() => s.Preview.ErrorText != null);
         Assert.Equal("对象不存在或已被删除", s.Preview.ErrorText);
         Assert.Contains(s.PanelBorder.GetVisualDescendants().OfType<TextBlock>(), t => t.IsEffectivelyVisible && t.Text == s.Preview.ErrorText);
     }
@@ -183,16 +183,6 @@ public class PreviewPanelTests
         using var ms = new MemoryStream();
         bitmap.Save(ms, format);
         return ms.ToArray();
-    }
-
-    private static async Task Until(Func<bool> condition)
-    {
-        for (int i = 0; i < 600 && !condition(); i++)
-        {
-            await Task.Delay(25);
-            Dispatcher.UIThread.RunJobs();
-        }
-        Assert.True(condition());
     }
 
     /// <summary>The main window of a fresh config with one account on the stand-in, inside a bucket of its own.</summary>
@@ -223,11 +213,11 @@ public class PreviewPanelTests
             window.Show();
 
             var vm = (MainWindowViewModel)window.DataContext!;
-            await Until(() => vm.SelectedSessionTab != null);
+            await UiWait.Until(() => vm.SelectedSessionTab != null);
             var tab = vm.SelectedSessionTab!;
             await tab.DoConnectAsync(account);
             Assert.True(await tab.EnterBucketAsync(bucket));
-            await Until(() => tab.Objects.Count == objects.Count);
+            await UiWait.Until(() => tab.Objects.Count == objects.Count);
             return new PanelSession { Window = window, Tab = tab, S3 = s3, Bucket = bucket };
         }
 
@@ -238,7 +228,7 @@ public class PreviewPanelTests
             list.SelectedItems!.Clear();
             foreach (var key in keys)
                 list.SelectedItems.Add(Tab.Objects.Single(o => o.Key == key));
-            await Until(() => Tab.SelectedObjects.Count == keys.Length);
+            await UiWait.Until(() => Tab.SelectedObjects.Count == keys.Length);
         }
 
         public ValueTask DisposeAsync()

@@ -32,16 +32,16 @@ public class SessionTabTests : IDisposable
     {
         var (w, vm) = await OpenAsync("moto-one", "moto-two");
         w.KeyPressQwerty(PhysicalKey.N, RawInputModifiers.Control);
-        await Until(() => vm.Tabs.Count == 2 && Cards(w).Count == 2, "Ctrl+N opens a tab with both account cards");
+        await UiWait.Until(() => vm.Tabs.Count == 2 && Cards(w).Count == 2, "Ctrl+N opens a tab with both account cards");
         var tab = await ConnectAsync(w, vm, "moto-two");
         Assert.Equal("moto-two", tab.TabTitle);
         var dot = TabHeader(w, tab).GetVisualDescendants().OfType<Ellipse>().Single();
-        await Until(() => (dot.Fill as ISolidColorBrush)?.Color == Color.Parse("#22C55E"), "the tab's dot turns green");
+        await UiWait.Until(() => (dot.Fill as ISolidColorBrush)?.Color == Color.Parse("#22C55E"), "the tab's dot turns green");
 
         w.KeyPressQwerty(PhysicalKey.W, RawInputModifiers.Control);
-        await Until(() => vm.Tabs.Count == 1, "Ctrl+W closes the tab");
+        await UiWait.Until(() => vm.Tabs.Count == 1, "Ctrl+W closes the tab");
         w.KeyPressQwerty(PhysicalKey.W, RawInputModifiers.Control);
-        await Until(() => vm.Tabs.Count == 1 && vm.SelectedSessionTab is { IsUnconnected: true } t && t != tab
+        await UiWait.Until(() => vm.Tabs.Count == 1 && vm.SelectedSessionTab is { IsUnconnected: true } t && t != tab
             && !vm.Tabs.Contains(tab), "closing the last tab opens a new one");
         w.Close();
     }
@@ -53,9 +53,9 @@ public class SessionTabTests : IDisposable
         await s3.WriteObjectBytesAsync(full, "k.txt", [1]);
         var (w, vm) = await OpenAsync("moto");
         var tab = await ConnectAsync(w, vm, "moto");
-        await Until(() => tab.Buckets.Any(b => b.Name == full), "the bucket list loads");
+        await UiWait.Until(() => tab.Buckets.Any(b => b.Name == full), "the bucket list loads");
         SearchBox(w, "搜索桶名称...").Text = full;
-        await Until(() => BucketCards(w).Count == 1, "search narrows the list");
+        await UiWait.Until(() => BucketCards(w).Count == 1, "search narrows the list");
 
         // An invalid name shows the program's message; a valid one is created.
         Click(w, Find<Button>(w, b => b.Content as string == "新建桶"));
@@ -73,13 +73,13 @@ public class SessionTabTests : IDisposable
         // Enter by tap, back up, enter through the context menu.
         await EnterAsync(w, tab, fresh);
         Click(w, ToolButton(w, "上一级"));
-        await Until(() => tab.IsBucketView, "up returns to the bucket list");
+        await UiWait.Until(() => tab.IsBucketView, "up returns to the bucket list");
         SearchBox(w, "搜索桶名称...").Text = full;
-        await Until(() => BucketCards(w).Count == 1, "search finds the bucket");
+        await UiWait.Until(() => BucketCards(w).Count == 1, "search finds the bucket");
         MenuClick(BucketCards(w)[0], "打开");
-        await Until(() => !tab.IsBucketView && tab.CurrentBucketName == full, "the context menu enters the bucket");
+        await UiWait.Until(() => !tab.IsBucketView && tab.CurrentBucketName == full, "the context menu enters the bucket");
         Click(w, ToolButton(w, "上一级"));
-        await Until(() => tab.IsBucketView && BucketCards(w).Count == 1, "back on the bucket list");
+        await UiWait.Until(() => tab.IsBucketView && BucketCards(w).Count == 1, "back on the bucket list");
 
         // A non-empty bucket's error is shown; an empty one goes after the confirmation.
         MenuClick(BucketCards(w)[0], "删除桶");
@@ -87,7 +87,7 @@ public class SessionTabTests : IDisposable
         Assert.Contains(Texts(await DialogAsync(w)), t => t.Contains("not empty"));
         await PressAsync(w, "确定");
         SearchBox(w, "搜索桶名称...").Text = fresh;
-        await Until(() => BucketCards(w).Count == 1, "search finds the new bucket");
+        await UiWait.Until(() => BucketCards(w).Count == 1, "search finds the new bucket");
         MenuClick(BucketCards(w)[0], "删除桶");
         await PressAsync(w, "删除");
         await PressAsync(w, "确定");
@@ -106,32 +106,32 @@ public class SessionTabTests : IDisposable
         var crumbs = Find<BreadcrumbFitPanel>(w, _ => true).GetVisualDescendants().OfType<Button>().ToList();
         Assert.Equal(["Buckets", bucket, "a", "b"], crumbs.Select(b => b.Content as string));
         Click(w, crumbs[3]);
-        await Until(() => CopyTip(w) == $"已复制路径: {bucket}/a/b/", "the current crumb copies the path");
+        await UiWait.Until(() => CopyTip(w) == $"已复制路径: {bucket}/a/b/", "the current crumb copies the path");
         Click(w, crumbs[2]);
-        await Until(() => tab.CurrentPrefix == "a/" && Rows(w).Count == 2, "a crumb navigates");
+        await UiWait.Until(() => tab.CurrentPrefix == "a/" && Rows(w).Count == 2, "a crumb navigates");
         Click(w, ToolButton(w, "上一级"));
-        await Until(() => tab.CurrentPrefix == "" && Rows(w).Count == 2, "up goes to the parent");
+        await UiWait.Until(() => tab.CurrentPrefix == "" && Rows(w).Count == 2, "up goes to the parent");
 
         await s3.WriteObjectBytesAsync(bucket, "new.txt", [1]);
         w.KeyPressQwerty(PhysicalKey.F5, RawInputModifiers.None);
-        await Until(() => Rows(w).Any(r => ((S3ObjectItem)r.DataContext!).Name == "new.txt"), "F5 refreshes");
+        await UiWait.Until(() => Rows(w).Any(r => ((S3ObjectItem)r.DataContext!).Name == "new.txt"), "F5 refreshes");
 
         w.KeyPressQwerty(PhysicalKey.F, RawInputModifiers.Control);
-        await Until(() => w.FocusManager?.GetFocusedElement() is TextBox { PlaceholderText: "搜索当前目录..." }, "Ctrl+F focuses the search box");
+        await UiWait.Until(() => w.FocusManager?.GetFocusedElement() is TextBox { PlaceholderText: "搜索当前目录..." }, "Ctrl+F focuses the search box");
         w.KeyTextInput("OO");
-        await Until(() => Rows(w).Count == 1, "search filters the objects");
+        await UiWait.Until(() => Rows(w).Count == 1, "search filters the objects");
         var name = Rows(w)[0].GetVisualDescendants().OfType<HighlightTextBlock>().Single();
         Assert.Contains(name.Inlines!.OfType<Run>(), r => r.Text == "oo" && r.FontWeight == FontWeight.Bold);
 
         // The preview narrows the list; dragging its splitter left hides the time column, then the size column.
         Click(w, Rows(w)[0]);
-        await Until(() => tab.Preview.IsVisible, "selecting a file opens the preview");
+        await UiWait.Until(() => tab.Preview.IsVisible, "selecting a file opens the preview");
         var splitter = Find<GridSplitter>(w, _ => true);
         var p = splitter.TranslatePoint(new Point(2, 40), w)!.Value;
         w.MouseDown(p, MouseButton.Left);
         for (int x = 1; x <= 10; x++) w.MouseMove(p - new Point(x * 60, 0));
         w.MouseUp(p - new Point(600, 0), MouseButton.Left);
-        await Until(() => !tab.ShowTimeColumn && !tab.ShowSizeColumn, "the columns follow the list's width");
+        await UiWait.Until(() => !tab.ShowTimeColumn && !tab.ShowSizeColumn, "the columns follow the list's width");
         w.Close();
     }
 
@@ -140,20 +140,20 @@ public class SessionTabTests : IDisposable
     {
         var (w, vm, tab, _, _) = await OpenInBucketAsync("a/b/c/deep.txt");
         w.KeyPressQwerty(PhysicalKey.L, RawInputModifiers.Control);
-        await Until(() => tab.IsJumpLayerOpen && N<TextBox>(w, "JumpPathBoxRoot").IsFocused, "Ctrl+L opens the jump layer");
+        await UiWait.Until(() => tab.IsJumpLayerOpen && N<TextBox>(w, "JumpPathBoxRoot").IsFocused, "Ctrl+L opens the jump layer");
         N<TextBox>(w, "JumpPathBoxRoot").Text = "a/b";
-        await Until(() => N<Popup>(w, "JumpCompletionPopupRoot").IsOpen, "completions open");
+        await UiWait.Until(() => N<Popup>(w, "JumpCompletionPopupRoot").IsOpen, "completions open");
         Assert.Equal(["a/b/"], N<ListBox>(w, "JumpCompletionListRoot").ItemsSource!.Cast<string>());
         N<TextBox>(w, "JumpPathBoxRoot").Text = "a/b/c";
-        await Until(() => N<Popup>(w, "JumpCompletionPopupRoot").IsOpen, "completions follow the text");
+        await UiWait.Until(() => N<Popup>(w, "JumpCompletionPopupRoot").IsOpen, "completions follow the text");
         w.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
-        await Until(() => tab.CurrentPrefix == "a/b/c/" && !tab.IsJumpLayerOpen, "Enter jumps and closes the layer");
+        await UiWait.Until(() => tab.CurrentPrefix == "a/b/c/" && !tab.IsJumpLayerOpen, "Enter jumps and closes the layer");
 
         Click(w, ToolButton(w, "跳转到路径"));
-        await Until(() => tab.IsJumpLayerOpen, "the toolbar button opens the layer");
+        await UiWait.Until(() => tab.IsJumpLayerOpen, "the toolbar button opens the layer");
         N<TextBox>(w, "JumpPathBoxRoot").Text = "no/such";
         Click(w, Find<Button>(w, b => b.Content as string == "跳转"));
-        await Until(() => N<Border>(w, "JumpErrorBoxRoot").IsVisible, "a missing path shows the layer's error");
+        await UiWait.Until(() => N<Border>(w, "JumpErrorBoxRoot").IsVisible, "a missing path shows the layer's error");
         Assert.Contains("不存在对应路径: no/such", N<TextBlock>(w, "JumpErrorTextRoot").Text);
         Assert.Equal("a/b/c/", tab.CurrentPrefix);
         w.Close();
@@ -165,7 +165,7 @@ public class SessionTabTests : IDisposable
         var (w, vm, tab, _, bucket) = await OpenInBucketAsync("a/x.txt");
         await DoubleClickRowAsync(w, tab, "a");
         Click(w, ToolButton(w, "复制当前路径"));
-        await Until(() => CopyTip(w) == $"已复制路径: {bucket}/a/", "the copy tip shows the path");
+        await UiWait.Until(() => CopyTip(w) == $"已复制路径: {bucket}/a/", "the copy tip shows the path");
         N<Border>(w, "CopyTipBorder").Measure(Size.Infinity);
         Assert.True(Canvas.GetLeft(N<Border>(w, "CopyTipBorder")) + N<Border>(w, "CopyTipBorder").DesiredSize.Width <= w.Bounds.Width);
         w.Close();
@@ -178,7 +178,7 @@ public class SessionTabTests : IDisposable
         Click(w, Find<Button>(w, b => b.Content as string == "新建文件夹"));
         Find<TextBox>(await DialogAsync(w), _ => true).Text = "x/y/z";
         await PressAsync(w, "创建");
-        await Until(() => Rows(w).Any(r => ((S3ObjectItem)r.DataContext!).Name == "x"), "the new folder is listed");
+        await UiWait.Until(() => Rows(w).Any(r => ((S3ObjectItem)r.DataContext!).Name == "x"), "the new folder is listed");
         Assert.True(await s3.ObjectExistsAsync(bucket, "x/y/z/_empty_dir_"));
 
         Click(w, Find<Button>(w, b => b.Content as string == "新建文件夹"));
@@ -186,7 +186,7 @@ public class SessionTabTests : IDisposable
         Find<TextBox>(dialog, _ => true).Text = "p/q";
         Find<CheckBox>(dialog, _ => true).IsChecked = false;
         await PressAsync(w, "创建");
-        await Until(() => Rows(w).Any(r => ((S3ObjectItem)r.DataContext!).Name == "p"), "the second folder is listed");
+        await UiWait.Until(() => Rows(w).Any(r => ((S3ObjectItem)r.DataContext!).Name == "p"), "the second folder is listed");
         Assert.Equal(["p/q/"], await s3.ListAllObjectKeysAsync(bucket, "p/"));
         w.Close();
     }
@@ -197,13 +197,13 @@ public class SessionTabTests : IDisposable
         var (w, vm, tab, s3, bucket) = await OpenInBucketAsync("d1/inner.txt", "f.txt", "keep.txt");
         Click(w, Row(w, "d1"));
         Click(w, Row(w, "f.txt"), RawInputModifiers.Control);
-        await Until(() => tab.SelectedObjects.Count == 2, "two rows selected");
+        await UiWait.Until(() => tab.SelectedObjects.Count == 2, "two rows selected");
         w.KeyPressQwerty(PhysicalKey.Delete, RawInputModifiers.None);
         var texts = Texts(await DialogAsync(w));
         Assert.Contains("d1", texts);
         Assert.Contains("f.txt", texts);
         await PressAsync(w, "删除");
-        await Until(() => Rows(w).Count == 1, "the list keeps only the other object");
+        await UiWait.Until(() => Rows(w).Count == 1, "the list keeps only the other object");
         Assert.Equal(["keep.txt"], await s3.ListAllObjectKeysAsync(bucket, ""));
         w.Close();
     }
@@ -221,18 +221,18 @@ public class SessionTabTests : IDisposable
         await EnterAsync(w, tabA, first);
         await DoubleClickRowAsync(w, tabA, "x");
         w.KeyPressQwerty(PhysicalKey.N, RawInputModifiers.Control);
-        await Until(() => vm.Tabs.Count == 2 && Cards(w).Count == 2, "a second tab");
+        await UiWait.Until(() => vm.Tabs.Count == 2 && Cards(w).Count == 2, "a second tab");
         var tabB = await ConnectAsync(w, vm, "acc-b");
         await EnterAsync(w, tabB, second);
 
         var status = Find<TextBlock>(w, t => t.Text == vm.StatusText);
         Click(w, TabHeader(w, tabA));
-        await Until(() => vm.SelectedSessionTab == tabA && Rows(w).Count == 1, "the first tab is shown again");
+        await UiWait.Until(() => vm.SelectedSessionTab == tabA && Rows(w).Count == 1, "the first tab is shown again");
         Assert.Equal("x/", tabA.CurrentPrefix);
         Assert.Equal("one.txt", ((S3ObjectItem)Rows(w)[0].DataContext!).Name);
         Assert.Contains($"{first}/x/", status.Text);
         Click(w, TabHeader(w, tabB));
-        await Until(() => vm.SelectedSessionTab == tabB && status.Text!.Contains($"{second}/"), "the status bar follows");
+        await UiWait.Until(() => vm.SelectedSessionTab == tabB && status.Text!.Contains($"{second}/"), "the status bar follows");
         Assert.Equal(("acc-a", "acc-b"), (tabA.CurrentAccount!.Name, tabB.CurrentAccount!.Name));
         w.Close();
     }
@@ -253,7 +253,7 @@ public class SessionTabTests : IDisposable
         var w = ((S3Lite.App.App)Application.Current!).CreateMainWindow();
         w.Show();
         var vm = (MainWindowViewModel)w.DataContext!;
-        await Until(() => Cards(w).Count == accounts.Length, "the first tab shows the account cards");
+        await UiWait.Until(() => Cards(w).Count == accounts.Length, "the first tab shows the account cards");
         return (w, vm);
     }
 
@@ -271,35 +271,25 @@ public class SessionTabTests : IDisposable
     {
         var tab = vm.SelectedSessionTab!;
         SearchBox(w, "搜索账户名称或地址...").Text = account;
-        await Until(() => Cards(w).Count == 1, "search leaves one account card");
+        await UiWait.Until(() => Cards(w).Count == 1, "search leaves one account card");
         Click(w, Cards(w)[0]);
-        await Until(() => tab.IsConnected && BucketCards(w).Count > 0, "the card connects");
+        await UiWait.Until(() => tab.IsConnected && BucketCards(w).Count > 0, "the card connects");
         return tab;
     }
 
     private static async Task EnterAsync(MainWindow w, SessionTabViewModel tab, string bucket)
     {
         SearchBox(w, "搜索桶名称...").Text = bucket;
-        await Until(() => BucketCards(w).Count == 1, "search leaves one bucket");
+        await UiWait.Until(() => BucketCards(w).Count == 1, "search leaves one bucket");
         Click(w, BucketCards(w)[0]);
-        await Until(() => !tab.IsBucketView && tab.CurrentBucketName == bucket && Listed(w, tab), "tapping the bucket enters it");
+        await UiWait.Until(() => !tab.IsBucketView && tab.CurrentBucketName == bucket && Listed(w, tab), "tapping the bucket enters it");
     }
 
     private static async Task DoubleClickRowAsync(MainWindow w, SessionTabViewModel tab, string folder)
     {
         var prefix = tab.CurrentPrefix + folder + "/";
         Click(w, Row(w, folder), RawInputModifiers.None, 2);
-        await Until(() => tab.CurrentPrefix == prefix && Listed(w, tab), "double-click enters " + folder);
-    }
-
-    private static async Task Until(Func<bool> done, string what)
-    {
-        for (int i = 0; i < 400 && !done(); i++)
-        {
-            await Task.Delay(25);
-            Dispatcher.UIThread.RunJobs();
-        }
-        Assert.True(done(), what);
+        await UiWait.Until(() => tab.CurrentPrefix == prefix && Listed(w, tab), "double-click enters " + folder);
     }
 
     private static void Click(Window w, Control c, RawInputModifiers mods = RawInputModifiers.None, int times = 1)
@@ -316,7 +306,7 @@ public class SessionTabTests : IDisposable
 
     private static async Task<Window> DialogAsync(MainWindow w)
     {
-        await Until(() => w.OwnedWindows.Count > 0, "a dialog opens");
+        await UiWait.Until(() => w.OwnedWindows.Count > 0, "a dialog opens");
         return w.OwnedWindows[^1];
     }
 
@@ -325,7 +315,7 @@ public class SessionTabTests : IDisposable
     {
         var dialog = await DialogAsync(w);
         Find<Button>(dialog, b => b.Content as string == button).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await Until(() => !w.OwnedWindows.Contains(dialog), "the dialog closes");
+        await UiWait.Until(() => !w.OwnedWindows.Contains(dialog), "the dialog closes");
     }
 
     private static void MenuClick(Control owner, string header)

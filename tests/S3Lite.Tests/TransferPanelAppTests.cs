@@ -39,17 +39,6 @@ public sealed class TransferPanelAppTests : IDisposable
         public ListBox ObjectList => Window.GetVisualDescendants().OfType<ListBox>().First(l => ReferenceEquals(l.ItemsSource, Tab.Objects));
     }
 
-    private static async Task Until(Func<bool> condition, string what)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (sw.Elapsed > TimeSpan.FromSeconds(60)) throw new TimeoutException(what);
-            await Task.Delay(20);
-            Dispatcher.UIThread.RunJobs();
-        }
-    }
-
     private string Local(string relative, string text)
     {
         var path = Path.Combine(_dir, relative);
@@ -68,7 +57,7 @@ public sealed class TransferPanelAppTests : IDisposable
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", shared);
         _window.Show();
         var vm = (MainWindowViewModel)_window.DataContext!;
-        await Until(() => vm.SelectedSessionTab is not null, "session tab");
+        await UiWait.Until(() => vm.SelectedSessionTab is not null, "session tab");
 
         var (s3, bucket) = await S3TestServer.ConnectWithBucketAsync(pathStyle);
         _s3 = s3;
@@ -125,8 +114,8 @@ public sealed class TransferPanelAppTests : IDisposable
         foreach (var kind in new[] { RawDragEventType.DragEnter, RawDragEventType.DragOver, RawDragEventType.Drop })
             s.Window.DragDrop(at, kind, data, DragDropEffects.Copy, RawInputModifiers.None);
 
-        await Until(() => s.Panel.Tasks.Count == 4 && s.Panel.Tasks.All(t => t.Status == TransferStatus.Completed), "four uploads");
-        await Until(() => new[] { "a.txt", "folder", "dropped.txt" }.All(n => s.Tab.Objects.Any(o => o.Name == n)), "objects listed");
+        await UiWait.Until(() => s.Panel.Tasks.Count == 4 && s.Panel.Tasks.All(t => t.Status == TransferStatus.Completed), "four uploads");
+        await UiWait.Until(() => new[] { "a.txt", "folder", "dropped.txt" }.All(n => s.Tab.Objects.Any(o => o.Name == n)), "objects listed");
         // The drop reaches the list and the page under it; it is uploaded once.
         Only(s, "dropped.txt");
         var keys = await s.S3.ListAllObjectKeysAsync(s.Bucket, "");
@@ -145,7 +134,7 @@ public sealed class TransferPanelAppTests : IDisposable
 
         Select(s, "hello.txt", "Report.txt", "docs");
         await s.Tab.HandleDownloadPath(target);
-        await Until(() => s.Panel.Tasks.Count == 4 && s.Panel.Tasks.All(t => t.Status == TransferStatus.Completed), "four downloads");
+        await UiWait.Until(() => s.Panel.Tasks.Count == 4 && s.Panel.Tasks.All(t => t.Status == TransferStatus.Completed), "four downloads");
 
         string Read(string rel) => File.ReadAllText(Path.Combine(target, rel));
         Assert.Equal("local hello", Read("hello.txt"));
@@ -169,24 +158,24 @@ public sealed class TransferPanelAppTests : IDisposable
 
         Select(s, "big.bin");
         await s.Tab.HandleDownloadPath(target);
-        await Until(() => s.Panel.Tasks.Count == 1 && s.Panel.Tasks[0].TransferredBytes > 0, "download under way");
+        await UiWait.Until(() => s.Panel.Tasks.Count == 1 && s.Panel.Tasks[0].TransferredBytes > 0, "download under way");
         var big = s.Panel.Tasks[0];
         Assert.EndsWith("%", big.RightTopText);
         s.Panel.CancelTaskCommand.Execute(big.Id);
-        await Until(() => big.Status == TransferStatus.Cancelled && s.Panel.FailedCount == 1, "cancelled");
+        await UiWait.Until(() => big.Status == TransferStatus.Cancelled && s.Panel.FailedCount == 1, "cancelled");
         var partial = new FileInfo(big.LocalPath + ".s3lite_tmp").Length;
         Assert.True(partial > 0);
         s.Panel.RetryTaskCommand.Execute(big.Id);
         Assert.Equal(partial, big.ResumeOffsetBytes);
         s.Panel.ApplySettings(3, 0, 0);
-        await Until(() => big.Status == TransferStatus.Completed, "resumed download");
+        await UiWait.Until(() => big.Status == TransferStatus.Completed, "resumed download");
         Assert.Equal(body, File.ReadAllBytes(Path.Combine(target, "big.bin")));
 
         // gone.txt is deleted on the server after listing: its download fails; put back, "retry all" fetches it.
         await s.S3.DeleteObjectAsync(s.Bucket, "gone.txt");
         Select(s, "gone.txt", "small.txt");
         await s.Tab.HandleDownloadPath(target);
-        await Until(() => s.Panel.Tasks.Count == 3 && s.Panel.FailedCount == 1 && s.Panel.CompletedCount == 2, "one failed");
+        await UiWait.Until(() => s.Panel.Tasks.Count == 3 && s.Panel.FailedCount == 1 && s.Panel.CompletedCount == 2, "one failed");
         var gone = Only(s, "gone.txt");
         Assert.Equal("失败", gone.RightTopText);
         var counts = () => s.Panel.FilterOptions.ToDictionary(o => o.Kind, o => o.Count);
@@ -199,7 +188,7 @@ public sealed class TransferPanelAppTests : IDisposable
 
         await s.S3.UploadFileAsync(s.Bucket, "gone.txt", Local("back.txt", "back"));
         s.Panel.RetryAllCommand.Execute(null);
-        await Until(() => gone.Status == TransferStatus.Completed && s.Panel.CompletedCount == 3, "retried");
+        await UiWait.Until(() => gone.Status == TransferStatus.Completed && s.Panel.CompletedCount == 3, "retried");
         Assert.Equal("back", File.ReadAllText(Path.Combine(target, "gone.txt")));
 
         // Rows render in the panel once it unfolds; the panel folds again.
@@ -208,14 +197,14 @@ public sealed class TransferPanelAppTests : IDisposable
         bool RowShown(string text) => root.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == text);
         Assert.False(s.Panel.IsExpanded);
         s.Panel.TogglePanelCommand.Execute(null);
-        await Until(() => RowShown("small.txt") && RowShown(gone.RightBottomText), "rows shown");
+        await UiWait.Until(() => RowShown("small.txt") && RowShown(gone.RightBottomText), "rows shown");
         s.Panel.TogglePanelCommand.Execute(null);
-        await Until(() => !RowShown("small.txt"), "panel folded");
+        await UiWait.Until(() => !RowShown("small.txt"), "panel folded");
 
         s.Panel.RemoveTaskCommand.Execute(big.Id);
-        await Until(() => s.Panel.Tasks.Count == 2 && !s.Panel.Tasks.Contains(big), "row removed");
+        await UiWait.Until(() => s.Panel.Tasks.Count == 2 && !s.Panel.Tasks.Contains(big), "row removed");
         s.Panel.ClearCompletedCommand.Execute(null);
-        await Until(() => s.Panel.Tasks.Count == 0 && s.Panel.ShowNoTasks, "cleared");
+        await UiWait.Until(() => s.Panel.Tasks.Count == 0 && s.Panel.ShowNoTasks, "cleared");
     }
 
     [AvaloniaFact]
@@ -223,16 +212,16 @@ public sealed class TransferPanelAppTests : IDisposable
     {
         var s = await OpenBucketAsync();
         s.Panel.OpenTransferSettingsCommand.Execute(null);
-        await Until(() => s.Window.OwnedWindows.Count == 1, "settings dialog");
+        await UiWait.Until(() => s.Window.OwnedWindows.Count == 1, "settings dialog");
         var dialog = s.Window.OwnedWindows[0];
-        await Until(() => dialog.GetVisualDescendants().OfType<NumericUpDown>().Count() == 3, "dialog fields");
+        await UiWait.Until(() => dialog.GetVisualDescendants().OfType<NumericUpDown>().Count() == 3, "dialog fields");
         var fields = dialog.GetVisualDescendants().OfType<NumericUpDown>().ToList();
         fields[0].Value = 5;
         fields[1].Value = 300;
         fields[2].Value = 200;
         dialog.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "保存")
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await Until(() => s.Panel.MaxConcurrentTransfers == 5, "settings applied");
+        await UiWait.Until(() => s.Panel.MaxConcurrentTransfers == 5, "settings applied");
 
         var service = S3Lite.App.App.TransferService;
         Assert.Equal(5, service.MaxConcurrent);
@@ -253,12 +242,12 @@ public sealed class TransferPanelAppTests : IDisposable
         var toast = s.Window.FindControl<Border>("TransferFailToast")!;
         Select(s, "gone.txt");
         await s.Tab.HandleDownloadPath(Path.Combine(_dir, "target"));
-        await Until(() => toast.IsVisible, "toast shown");
+        await UiWait.Until(() => toast.IsVisible, "toast shown");
         Assert.Equal("下载失败 · gone.txt", s.Window.FindControl<TextBlock>("TransferFailToastTitle")!.Text);
-        await Until(() => !toast.IsVisible, "toast hidden by itself");
+        await UiWait.Until(() => !toast.IsVisible, "toast hidden by itself");
 
         s.Panel.RetryTaskCommand.Execute(Only(s, "gone.txt").Id);
-        await Until(() => toast.IsVisible, "toast shown again");
+        await UiWait.Until(() => toast.IsVisible, "toast shown again");
         var at = Center(toast, s.Window);
         s.Window.MouseDown(at, MouseButton.Left);
         s.Window.MouseUp(at, MouseButton.Left);

@@ -14,7 +14,7 @@ public class UpdateCheckCollection;
 public class UpdateCheckTests
 {
     /// <summary>A version.json server on 127.0.0.1; Body and Status can change between requests.</summary>
-    private sealed class VersionServer : IDisposable
+    internal sealed class VersionServer : IDisposable
     {
         private readonly HttpListener _listener = new();
         public string Url { get; }

@@ -27,39 +27,6 @@ public class UpdateThemeSessionTests : IDisposable
 
     private static readonly Color Grey = Color.Parse("#9ca3af"), Red = Color.Parse("#ef4444"), Green = Color.Parse("#22c55e");
 
-    /// <summary>Serves {"version": "..."} on 127.0.0.1, as the product site's version.json.</summary>
-    private sealed class VersionJson : IDisposable
-    {
-        private readonly HttpListener _listener = new();
-        public string Url { get; }
-        public int Requests;
-
-        public VersionJson(string version)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            _listener.Start();
-            Url = $"http://127.0.0.1:{port}/version.json";
-            var body = Encoding.UTF8.GetBytes($"{{\"version\": \"{version}\"}}");
-            _ = Task.Run(async () =>
-            {
-                while (_listener.IsListening)
-                {
-                    HttpListenerContext ctx;
-                    try { ctx = await _listener.GetContextAsync(); } catch { return; }
-                    Interlocked.Increment(ref Requests);
-                    ctx.Response.OutputStream.Write(body);
-                    ctx.Response.Close();
-                }
-            });
-        }
-
-        public void Dispose() => _listener.Close();
-    }
-
     private static string NewConfig() => Directory.CreateTempSubdirectory("s3lite-ui-").FullName;
 
     /// <summary>The main window as Program builds it, over the given config folder (left set: the account store reads
@@ -76,17 +43,6 @@ public class UpdateThemeSessionTests : IDisposable
     }
 
     private static MainWindowViewModel Vm(Window window) => (MainWindowViewModel)window.DataContext!;
-
-    private static async Task Until(Func<bool> done)
-    {
-        var end = DateTime.UtcNow.AddSeconds(40);
-        while (!done())
-        {
-            Assert.True(DateTime.UtcNow < end, "timed out");
-            await Task.Delay(50);
-            Dispatcher.UIThread.RunJobs();
-        }
-    }
 
     private static Color Fill(IBrush? brush) => ((ISolidColorBrush)brush!).Color;
 
@@ -114,14 +70,14 @@ public class UpdateThemeSessionTests : IDisposable
         Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
         try
         {
-            using var newer = new VersionJson("1.3.3");
-            using var same = new VersionJson("1.3.2");
+            using var newer = new UpdateCheckTests.VersionServer { Body = "{\"version\": \"1.3.3\"}" };
+            using var same = new UpdateCheckTests.VersionServer();
             var config = NewConfig();
             var red = Open(config, newer.Url);
             var green = Open(NewConfig(), same.Url);
             Assert.Equal(Grey, Fill(Vm(red).UpdateIconBrush));
 
-            await Until(() => Fill(Vm(red).UpdateIconBrush) == Red && Fill(Vm(green).UpdateIconBrush) == Green);
+            await UiWait.Until(() => Fill(Vm(red).UpdateIconBrush) == Red && Fill(Vm(green).UpdateIconBrush) == Green);
             Assert.False(Vm(red).UpdateBubbleVisible);
             Assert.False(Vm(green).UpdateBubbleVisible);
 
@@ -145,7 +101,7 @@ public class UpdateThemeSessionTests : IDisposable
             // The title-bar icon and the status bar's version badge both open the product page.
             Click(again, Visible<Button>(again, b => b.Command == Vm(again).OpenUpdatePageCommand));
             Click(again, Visible<TextBlock>(again, t => t.Text == "v1.3.2 正式版"));
-            await Until(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 2);
+            await UiWait.Until(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 2);
             Assert.All(File.ReadAllLines(opened), url => Assert.Equal(MainWindowViewModel.ProductPageUrl, url));
             again.Close();
         }
@@ -187,12 +143,12 @@ public class UpdateThemeSessionTests : IDisposable
     public async Task Log_panel_shows_the_newest_200_entries_first()
     {
         var window = Open(NewConfig());
-        await Until(() => Vm(window).Tabs.Count > 0);
+        await UiWait.Until(() => Vm(window).Tabs.Count > 0);
         Click(window, Visible<Button>(window, b => b.Content as string == "日志"));
         Assert.True(Vm(window).IsLogPanelExpanded);
 
         for (int i = 0; i < 250; i++) Log.Information("日志面板测试 #{N}", i);
-        await Until(() => Vm(window).LogEntriesText.Contains("#249"));
+        await UiWait.Until(() => Vm(window).LogEntriesText.Contains("#249"));
         var panel = Visible<TextBox>(window, t => t.IsReadOnly && t.Text?.Contains("日志面板测试") == true);
         var lines = panel.Text!.Split('\n');
         Assert.Equal(200, lines.Length);
@@ -217,14 +173,14 @@ public class UpdateThemeSessionTests : IDisposable
         // Tab 1: first bucket, folder a/b/; tab 2: second bucket's root.
         var window = Open(config);
         var vm = Vm(window);
-        await Until(() => vm.SelectedSessionTab != null);
+        await UiWait.Until(() => vm.SelectedSessionTab != null);
         var tab = vm.SelectedSessionTab!;
         await tab.ConnectCommand.ExecuteAsync(account);
         Assert.True(await tab.EnterBucketAsync(first));
         await tab.DoubleClickObjectCommand.ExecuteAsync(tab.Objects.Single(o => o.Key == "a/"));
         await tab.DoubleClickObjectCommand.ExecuteAsync(tab.Objects.Single(o => o.Key == "a/b/"));
         vm.CreateTabAndConnect(account);
-        await Until(() => vm.SelectedSessionTab is { IsConnected: true, IsLoading: false });
+        await UiWait.Until(() => vm.SelectedSessionTab is { IsConnected: true, IsLoading: false });
         Assert.True(await vm.SelectedSessionTab!.EnterBucketAsync(second));
         window.Width = 1300;
         window.Height = 800;
@@ -233,7 +189,7 @@ public class UpdateThemeSessionTests : IDisposable
 
         var restored = Open(config);
         vm = Vm(restored);
-        await Until(() => vm.Tabs.Count == 2 && vm.Tabs.OfType<SessionTabViewModel>().All(t => t is { IsConnected: true, IsLoading: false }));
+        await UiWait.Until(() => vm.Tabs.Count == 2 && vm.Tabs.OfType<SessionTabViewModel>().All(t => t is { IsConnected: true, IsLoading: false }));
         var tabs = vm.Tabs.Cast<SessionTabViewModel>().ToList();
         Assert.Equal((first, "a/b/"), (tabs[0].CurrentBucketName, tabs[0].CurrentPrefix));
         Assert.Equal((second, ""), (tabs[1].CurrentBucketName, tabs[1].CurrentPrefix));
@@ -245,10 +201,10 @@ public class UpdateThemeSessionTests : IDisposable
         await vm.CloseTabCommand.ExecuteAsync(tabs[0]);
         restored.Close();
         var offered = Open(config);
-        await Until(() => offered.OwnedWindows.Count == 1);
+        await UiWait.Until(() => offered.OwnedWindows.Count == 1);
         var connect = offered.OwnedWindows[0].GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "连接");
         connect.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await Until(() => Vm(offered).SelectedSessionTab is { IsConnected: true });
+        await UiWait.Until(() => Vm(offered).SelectedSessionTab is { IsConnected: true });
         Assert.Equal(account.Id, Vm(offered).SelectedSessionTab!.CurrentAccount!.Id);
         offered.Close();
         s3.Dispose();
