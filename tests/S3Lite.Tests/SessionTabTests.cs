@@ -57,12 +57,15 @@ public class SessionTabTests : IDisposable
         SearchBox(w, "搜索桶名称...").Text = full;
         await UiWait.Until(() => BucketCards(w).Count == 1, "search narrows the list");
 
-        // An invalid name shows the program's message; a valid one is created.
-        Click(w, Find<Button>(w, b => b.Content as string == "新建桶"));
-        Find<TextBox>(await DialogAsync(w), _ => true).Text = "Bad_Name";
-        await PressAsync(w, "确定");
-        Assert.Contains("桶名称只能包含小写字母、数字、连字符和点", Texts(await DialogAsync(w)));
-        await PressAsync(w, "确定");
+        // An invalid name shows the program's message, each time it is entered; a valid one is created.
+        for (var attempt = 0; attempt < 2; attempt++)
+        {
+            Click(w, Find<Button>(w, b => b.Content as string == "新建桶"));
+            Find<TextBox>(await DialogAsync(w), _ => true).Text = "Bad_Name";
+            await PressAsync(w, "确定");
+            Assert.Contains("桶名称只能包含小写字母、数字、连字符和点", Texts(await DialogAsync(w)));
+            await PressAsync(w, "确定");
+        }
         var fresh = S3TestServer.NewBucketName();
         Click(w, Find<Button>(w, b => b.Content as string == "新建桶"));
         Find<TextBox>(await DialogAsync(w), _ => true).Text = fresh;

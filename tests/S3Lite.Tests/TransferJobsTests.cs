@@ -67,31 +67,26 @@ public sealed class TransferJobsTests : IDisposable
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public async Task CancelledDownloadRetriedResumesToAnIdenticalFile(bool pathStyle)
+    public async Task FailedDownloadRetriedResumesToAnIdenticalFile(bool pathStyle)
     {
         var (s3, bucket) = await S3TestServer.ConnectWithBucketAsync(pathStyle);
         using var _ = s3;
         const int size = 3 * 1024 * 1024;
         var source = WriteLocal("source.bin", size);
-        await s3.UploadFileAsync(bucket, "dl/data.bin", source);
-
-        // Slow enough to cancel part way.
-        using var transfers = new TransferService(downloadLimitBytesPerSecond: 1024 * 1024);
+        using var transfers = new TransferService();
         var target = Path.Combine(_dir, "out", "data.bin");
-        var task = transfers.QueueDownload(s3, "acc", bucket, "dl/data.bin", target, size);
-        await WaitForAsync(() => task.TransferredBytes >= size / 8, "download part way");
-        transfers.CancelTask(task.Id);
-        await WaitForAsync(() => task.Status != TransferStatus.InProgress, "cancel");
-        Assert.True(task.Status == TransferStatus.Cancelled, $"{task.Status}: {task.ErrorMessage}");
-        var partial = new FileInfo(target + ".s3lite_tmp");
-        Assert.True(partial.Exists && partial.Length > 0 && partial.Length < size, "partial download kept for resume");
-        Assert.False(File.Exists(target));
 
-        transfers.UpdateSpeedLimits(0, 0);
+        // The key does not exist yet, so the download fails (NoSuchKey).
+        var task = transfers.QueueDownload(s3, "acc", bucket, "dl/data.bin", target, size);
+        await WaitForAsync(() => task.Status is TransferStatus.Failed or TransferStatus.Completed, "download of a missing key");
+        Assert.Equal(TransferStatus.Failed, task.Status);
+
+        await s3.UploadFileAsync(bucket, "dl/data.bin", source);
+        const int kept = size / 3;
+        File.WriteAllBytes(target + ".s3lite_tmp", File.ReadAllBytes(source)[..kept]);
         transfers.RetryTask(task.Id);
         // Path-style (Minio SDK) downloads do not support Range resume and start again from 0.
-        if (s3.SupportsResumableDownload)
-            Assert.Equal(partial.Length, task.ResumeOffsetBytes);
+        Assert.Equal(s3.SupportsResumableDownload ? kept : 0, task.ResumeOffsetBytes);
         await FinishAsync(task);
 
         Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(target));

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -6,6 +7,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Input.Raw;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using S3Lite.App.ViewModels;
@@ -147,9 +149,9 @@ public sealed class TransferPanelAppTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task Panel_cancels_resumes_retries_filters_removes_clears_and_folds()
+    public async Task Panel_cancels_retries_filters_removes_clears_and_folds()
     {
-        // Virtual-hosted style: a cancelled download keeps its partial file and the retry resumes from it.
+        // Virtual-hosted style: a cancelled download discards its partial file and the retry starts again from 0.
         var body = Bytes(3 * 1024 * 1024);
         var s = await OpenBucketAsync(false, ("big.bin", body), ("gone.txt", "back"u8.ToArray()), ("small.txt", "small"u8.ToArray()));
         var target = Path.Combine(_dir, "target");
@@ -163,13 +165,13 @@ public sealed class TransferPanelAppTests : IDisposable
         Assert.EndsWith("%", big.RightTopText);
         s.Panel.CancelTaskCommand.Execute(big.Id);
         await UiWait.Until(() => big.Status == TransferStatus.Cancelled && s.Panel.FailedCount == 1, "cancelled");
-        var partial = new FileInfo(big.LocalPath + ".s3lite_tmp").Length;
-        Assert.True(partial > 0);
+        Assert.False(File.Exists(big.LocalPath + ".s3lite_tmp"));
         s.Panel.RetryTaskCommand.Execute(big.Id);
-        Assert.Equal(partial, big.ResumeOffsetBytes);
+        Assert.Equal(0, big.ResumeOffsetBytes);
         s.Panel.ApplySettings(3, 0, 0);
-        await UiWait.Until(() => big.Status == TransferStatus.Completed, "resumed download");
+        await UiWait.Until(() => big.Status == TransferStatus.Completed, "download again");
         Assert.Equal(body, File.ReadAllBytes(Path.Combine(target, "big.bin")));
+        Assert.False(File.Exists(big.LocalPath + ".s3lite_tmp"));
 
         // gone.txt is deleted on the server after listing: its download fails; put back, "retry all" fetches it.
         await s.S3.DeleteObjectAsync(s.Bucket, "gone.txt");
@@ -211,27 +213,52 @@ public sealed class TransferPanelAppTests : IDisposable
     public async Task Transfer_settings_dialog_applies_concurrency_and_limits_and_keeps_them_in_preferences()
     {
         var s = await OpenBucketAsync();
-        s.Panel.OpenTransferSettingsCommand.Execute(null);
-        await UiWait.Until(() => s.Window.OwnedWindows.Count == 1, "settings dialog");
-        var dialog = s.Window.OwnedWindows[0];
-        await UiWait.Until(() => dialog.GetVisualDescendants().OfType<NumericUpDown>().Count() == 3, "dialog fields");
-        var fields = dialog.GetVisualDescendants().OfType<NumericUpDown>().ToList();
-        fields[0].Value = 5;
-        fields[1].Value = 300;
-        fields[2].Value = 200;
-        dialog.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "保存")
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await UiWait.Until(() => s.Panel.MaxConcurrentTransfers == 5, "settings applied");
+        async Task<Window> SaveSettingsAsync(int concurrent, string upload, string download)
+        {
+            s.Panel.OpenTransferSettingsCommand.Execute(null);
+            await UiWait.Until(() => s.Window.OwnedWindows.Count == 1, "settings dialog");
+            var dialog = s.Window.OwnedWindows[0];
+            await UiWait.Until(() => dialog.GetVisualDescendants().OfType<TextBox>().Count() == 3, "dialog fields");
+            dialog.GetVisualDescendants().OfType<NumericUpDown>().Single().Value = concurrent;
+            var limits = dialog.GetVisualDescendants().OfType<TextBox>().Where(t => t.TemplatedParent is not NumericUpDown).ToList();
+            limits[0].Text = upload;
+            limits[1].Text = download;
+            dialog.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "保存")
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            return dialog;
+        }
+        (int, double, double) Preferences()
+        {
+            var shared = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_dir, "config"));
+            var prefs = new AccountService().GetPreferences();
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", shared);
+            return (prefs.MaxConcurrentTransfers, prefs.UploadSpeedLimitKBs, prefs.DownloadSpeedLimitKBs);
+        }
 
+        await SaveSettingsAsync(5, "300", "0.5");
+        await UiWait.Until(() => s.Panel.MaxConcurrentTransfers == 5, "settings applied");
         var service = S3Lite.App.App.TransferService;
         Assert.Equal(5, service.MaxConcurrent);
         Assert.Equal(300 * 1024, service.UploadLimiter.LimitBytesPerSecond);
-        Assert.Equal(200 * 1024, service.DownloadLimiter.LimitBytesPerSecond);
-        var shared = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_dir, "config"));
-        var prefs = new AccountService().GetPreferences();
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", shared);
-        Assert.Equal((5, 300d, 200d), (prefs.MaxConcurrentTransfers, prefs.UploadSpeedLimitKBs, prefs.DownloadSpeedLimitKBs));
+        Assert.Equal(512, service.DownloadLimiter.LimitBytesPerSecond);
+        Assert.Equal((5, 300d, 0.5d), Preferences());
+
+        // A limit over the policy's maximum is refused with its message, and nothing is saved.
+        var refused = await SaveSettingsAsync(4, "20000000", "0.5");
+        await UiWait.Until(() => s.Window.OwnedWindows.Count == 1 && s.Window.OwnedWindows[0] != refused, "refusal shown");
+        var message = s.Window.OwnedWindows[0];
+        Assert.Contains(message.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "限速最大为 9,999,999 KB/s");
+        message.Close();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal((5, 300d, 0.5d), Preferences());
+        Assert.Equal(5, service.MaxConcurrent);
+
+        // The kept decimal limit is shown again as it was saved.
+        s.Panel.OpenTransferSettingsCommand.Execute(null);
+        await UiWait.Until(() => s.Window.OwnedWindows.Count == 1 && s.Window.OwnedWindows[0] != message
+            && s.Window.OwnedWindows[0].GetVisualDescendants().OfType<TextBox>().Any(t => t.Text == "0.5"), "0.5 shown again");
+        s.Window.OwnedWindows[0].Close();
     }
 
     [AvaloniaFact]
@@ -257,8 +284,12 @@ public sealed class TransferPanelAppTests : IDisposable
     [AvaloniaFact]
     public async Task Dragging_objects_out_of_the_list_takes_the_folder_picker_path_off_Windows()
     {
-        var s = await OpenBucketAsync(true, ("a.txt", "a"u8.ToArray()));
-        var row = s.ObjectList.GetVisualDescendants().OfType<ListBoxItem>().First();
+        var s = await OpenBucketAsync(true, ("a.txt", "a"u8.ToArray()), ("docs/b.txt", "b"u8.ToArray()));
+        var target = Directory.CreateDirectory(Path.Combine(_dir, "dropped")).FullName;
+        FolderPicker.Install(s.Window, target);
+        Select(s, "a.txt", "docs");
+        Dispatcher.UIThread.RunJobs();
+        var row = s.ObjectList.GetVisualDescendants().OfType<ListBoxItem>().First(i => (i.DataContext as S3ObjectItem)?.Name == "a.txt");
         var at = Center(row, s.Window);
         var tip = s.Window.FindControl<Border>("DragDownloadTip")!;
         s.Window.MouseDown(at, MouseButton.Left);
@@ -266,8 +297,29 @@ public sealed class TransferPanelAppTests : IDisposable
         // No OLE virtual-file drag here: the tip asks the user to release and pick a folder.
         Assert.True(tip.IsVisible);
         Assert.Equal("松开鼠标选择保存位置", s.Window.FindControl<TextBlock>("DragDownloadTipText")!.Text);
-        Assert.Equal("a.txt", Assert.Single(s.Tab.SelectedObjects).Name);
         s.Window.MouseUp(at + new Point(40, 40), MouseButton.Left);
         Assert.False(tip.IsVisible);
+        // Both objects selected at the press are downloaded into the picked folder, though the list narrowed its selection.
+        await UiWait.Until(() => s.Panel.CompletedCount == 2, "both downloads");
+        Assert.Equal("a", File.ReadAllText(Path.Combine(target, "a.txt")));
+        Assert.Equal("b", File.ReadAllText(Path.Combine(target, "docs", "b.txt")));
+    }
+
+    /// <summary>The folder picker, which has no headless implementation: it answers with one folder.</summary>
+    public class FolderPicker : DispatchProxy
+    {
+        private object? _answer;
+
+        public static void Install(TopLevel top, string folder)
+        {
+            var picked = Create<IStorageFolder, FolderPicker>();
+            ((FolderPicker)(object)picked)._answer = new Uri(folder);
+            var provider = Create<IStorageProvider, FolderPicker>();
+            ((FolderPicker)(object)provider)._answer = Task.FromResult<IReadOnlyList<IStorageFolder>>([picked]);
+            typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(top, provider);
+        }
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+            => method!.Name is "OpenFolderPickerAsync" or "get_Path" ? _answer : throw new NotSupportedException(method.Name);
     }
 }

@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using S3Lite.App.ViewModels;
+using S3Lite.Core.Services;
 
 namespace S3Lite.App.Infrastructure;
 
@@ -56,8 +57,8 @@ public static class CommonDialog
     public static async Task<TransferSettingsResult?> ShowTransferSettingsAsync(Window owner, int maxConcurrent, double uploadKBs, double downloadKBs)
     {
         var concurrent = new NumericUpDown { Minimum = 1, Maximum = 10, Increment = 1, Value = maxConcurrent, FormatString = "0" };
-        var upload = new NumericUpDown { Minimum = 0, Increment = 100, Value = (decimal)uploadKBs, FormatString = "0" };
-        var download = new NumericUpDown { Minimum = 0, Increment = 100, Value = (decimal)downloadKBs, FormatString = "0" };
+        var upload = new TextBox { Text = TransferSpeedPolicy.FormatLimit(uploadKBs) };
+        var download = new TextBox { Text = TransferSpeedPolicy.FormatLimit(downloadKBs) };
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto") };
         AddRow(grid, 0, "最大并发数", concurrent);
         AddRow(grid, 1, "上传限速 (KB/s)", upload);
@@ -69,8 +70,18 @@ public static class CommonDialog
 
         var ok = await ShowAsync(owner, "传输设置", grid, false, DialogKind.Info, ("取消", false, false), ("保存", true, true));
         if (!ok) return null;
-        return new TransferSettingsResult((int)(concurrent.Value ?? maxConcurrent),
-            (double)(upload.Value ?? 0), (double)(download.Value ?? 0));
+        // Text that is not a number reads as NaN, which the policy refuses with its own message.
+        var limits = new[] { upload, download }.Select(box =>
+            double.TryParse(box.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var kbs) ? kbs : double.NaN).ToArray();
+        foreach (var kbs in limits)
+        {
+            if (!TransferSpeedPolicy.IsValidLimit(kbs, out var error))
+            {
+                await InfoAsync(owner, "传输设置", error!);
+                return null;
+            }
+        }
+        return new TransferSettingsResult((int)(concurrent.Value ?? maxConcurrent), limits[0], limits[1]);
     }
 
     /// <summary>端口被占用时的选择：自动分配可用端口 / 改用其他端口 / 取消。</summary>

@@ -149,8 +149,9 @@ public partial class SessionTabViewModel : WorkspaceTab
         OnPropertyChanged(nameof(HasError));
         if (!string.IsNullOrEmpty(value))
         {
-            // ErrorOccurred fires only for non-empty messages. Because the generated setter skips
-            // unchanged values, setting the same message twice fires it only once.
+            // ErrorOccurred fires only for non-empty messages. The message is cleared once raised,
+            // because the generated setter skips unchanged values and a repeated error must raise again.
+            ErrorMessage = null;
             ErrorOccurred?.Invoke(value);
         }
     }
@@ -1013,7 +1014,7 @@ public partial class SessionTabViewModel : WorkspaceTab
         }
     }
 
-    public async Task HandleDownloadPath(string targetDir)
+    public async Task HandleDownloadPath(string targetDir, IReadOnlyList<S3ObjectItem>? items = null)
     {
         if (_s3Service == null || ConnectionStatus != ConnectionStatus.Connected)
             return;
@@ -1022,7 +1023,7 @@ public partial class SessionTabViewModel : WorkspaceTab
         var accountId = CurrentAccount!.Id;
         var bucketName = CurrentBucketName;
 
-        foreach (var obj in SelectedObjects.ToList())
+        foreach (var obj in (items ?? SelectedObjects).ToList())
         {
             if (obj.IsFolder)
             {

@@ -508,9 +508,10 @@ public partial class MainWindow : Window
         try
         {
             if (DataContext is not MainWindowViewModel vm || vm.SelectedSessionTab == null) return;
-            // The drag captured the press selection, but download uses the tab's current
-            // SelectedObjects, and stops if none are selected.
-            if (vm.SelectedSessionTab.SelectedObjects.Count == 0) return;
+            // The selection captured at press is downloaded, since the ListBox narrows its own
+            // selection to the pressed row.
+            var draggedItems = _pressedSelection.ToList();
+            if (draggedItems.Count == 0) return;
 
             // 弹出系统的文件夹选择器，用户选择下载保存位置
             var folders = await this.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
@@ -522,7 +523,7 @@ public partial class MainWindow : Window
             if (folders.Count == 0) return;
 
             var path = folders[0].Path.LocalPath;
-            await vm.SelectedSessionTab.HandleDownloadPath(path);
+            await vm.SelectedSessionTab.HandleDownloadPath(path, draggedItems);
         }
         catch (Exception ex)
         {

@@ -99,7 +99,7 @@ public class TransferService : IDisposable
     /// <summary>
     /// 入队上传/下载任务。单一消费者——Task.Run(ConsumeLoopAsync) 有界（<=_maxConcurrent）消费；
     /// 入队经 Channel（有界 100，满则 WriteAsync 内部等待 → 背压）。
-    /// 上传、下载两种传输类型通用；下载取消保留 localPath + ".s3lite_tmp" 断点临时文件供重试续传。
+    /// 上传、下载两种传输类型通用；下载取消会清理 localPath + ".s3lite_tmp" 断点临时文件。
     /// </summary>
     private TransferTask QueueTransfer(TransferType type, ITransferTarget target,
         string accountId, string bucketName, string objectKey, string localPath, long fileSize)
@@ -217,7 +217,7 @@ public class TransferService : IDisposable
     }
 
     /// <summary>
-    /// 执行中途触发取消=Cancelled（OperationCanceledException，取消预期，保留下载临时文件供续传），
+    /// 执行中途触发取消=Cancelled（OperationCanceledException，取消预期，并清理下载临时文件），
     /// ObjectDisposedException（连接被释放）=Failed，其余异常=Failed。
     /// 
     /// 有界队列消费端（ConsumeLoopAsync）已保证 _runningCount ≤ _maxConcurrent，Interlocked.Decrement 始终在 finally 匹配。
@@ -277,10 +277,12 @@ public class TransferService : IDisposable
         }
         catch (OperationCanceledException)
         {
-            // The partial download is kept, so a retry after cancel resumes from its length; it is
-            // deleted when the task is cleared or removed.
+            // Cancelling deletes the partial download, so a retry after cancel reads a temp length
+            // of 0 unless a new temp file exists by then.
             task.Status = TransferStatus.Cancelled;
             task.CompletedAt = DateTime.Now;
+            // 取消时清理下载断点临时文件
+            TryDeleteTemp(task);
             Log.Warning("{Type}取消: {Key}", task.Type == TransferType.Upload ? "上传" : "下载", task.ObjectKey);
             OnTaskChanged(task, TransferChangeKind.Cancelled);
         }
@@ -488,7 +490,7 @@ public class TransferService : IDisposable
     }
 
     /// <summary>
-    /// 删除下载断点临时文件 localPath + ".s3lite_tmp"——清除/移除/重试/退出时清理，防止无人认领的临时文件堆积占用磁盘空间。
+    /// 删除下载断点临时文件 localPath + ".s3lite_tmp"——取消/清除/移除/重试/退出时清理，防止无人认领的临时文件堆积占用磁盘空间。
     /// 上传任务无临时文件，静默 no-op。
     /// </summary>
     private static void TryDeleteTemp(TransferTask task)
