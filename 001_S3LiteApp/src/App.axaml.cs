@@ -43,7 +43,7 @@ public partial class App : Application
         AccountService = new AccountService();
         var prefs = AccountService.GetPreferences();
         TransferService = new TransferService(prefs.MaxConcurrentTransfers,
-            prefs.UploadSpeedLimitKBs * 1024, prefs.DownloadSpeedLimitKBs * 1024);
+            TransferSpeedPolicy.ToBytesPerSecond(prefs.UploadSpeedLimitKBs), TransferSpeedPolicy.ToBytesPerSecond(prefs.DownloadSpeedLimitKBs));
         ApplyTheme(prefs.Theme);
 
         var viewModel = new MainWindowViewModel(AccountService, TransferService);
