@@ -206,10 +206,10 @@ public class McpServerTests
         server.ReloadTools(allOn);
         await using var client = await ConnectAsync(server.ListenUrl!);
 
-        // Read-only drops every write tool, connect/disconnect included, even with their switches on.
+        // Read-only drops every write tool, account create/delete and connect/disconnect included, even with their switches on.
         string[] readOnlyTools =
         [
-            "account.list", "account.get", "account.create", "account.delete", "connection.list", "connection.test",
+            "account.list", "account.get", "connection.list", "connection.test",
             "bucket.list", "bucket.exists", "object.list", "object.stat", "object.exists", "object.read", "object.read_range",
             "object.preview", "object.get_presigned_url",
         ];
@@ -220,8 +220,8 @@ public class McpServerTests
         // Each switch turns its own group off.
         server.ReloadTools(new McpFeatureOptions
         {
-            AccountManage = false, AccountDelete = true, Connection = false, Bucket = false, ObjectRead = false,
+            AccountDelete = true, Connection = false, Bucket = false, ObjectRead = false,
         });
-        Assert.Equal(["account.delete"], await ToolNamesAsync(client));
+        Assert.Equal(["account.get", "account.list"], await ToolNamesAsync(client));
     }
 }

@@ -77,7 +77,7 @@ public class McpServerHost
 
     /// <summary>
     /// Connect and disconnect count as writes, so read-only mode leaves no way to open a connection
-    /// through tools.
+    /// through tools; account create and delete write the account store.
     /// </summary>
     private static bool IsWriteTool(string name) => name switch
     {
@@ -85,6 +85,7 @@ public class McpServerHost
         "object.copy" or "object.move" => true,
         "bucket.create" or "bucket.delete" => true,
         "connection.connect" or "connection.disconnect" => true,
+        "account.create" or "account.delete" => true,
         _ => false
     };
 
