@@ -172,6 +172,10 @@ public class McpServerTests
         await CallAsync(client, "object.move", new() { ["bucket"] = bucket, ["source_key"] = "b.txt", ["dest_key"] = "c.txt" });
         Assert.False((await CallAsync(client, "object.exists", Obj("b.txt"))).GetProperty("exists").GetBoolean());
         Assert.Equal(text, (await CallAsync(client, "object.read", Obj("c.txt"))).GetProperty("content").GetString());
+        // A move onto its own key is refused before the copy and leaves the object in place.
+        var self = await CallAsync(client, "object.move", new() { ["bucket"] = bucket, ["source_key"] = "c.txt", ["dest_key"] = "c.txt" });
+        Assert.Contains("相同", self.GetProperty("error").GetProperty("message").GetString());
+        Assert.True((await CallAsync(client, "object.exists", Obj("c.txt"))).GetProperty("exists").GetBoolean());
 
         var local = Path.Combine(TestEnvironment.ConfigHome, Guid.NewGuid().ToString("N") + ".bin");
         await File.WriteAllBytesAsync(local, [1, 2, 3, 4], TestContext.Current.CancellationToken);

@@ -248,6 +248,9 @@ public static class ObjectTools
                 var dstKey = McpToolArgs.GetString(args, "dest_key");
                 if (string.IsNullOrEmpty(bucket) || string.IsNullOrEmpty(srcKey) || string.IsNullOrEmpty(dstKey))
                     return McpToolArgs.Error("缺少参数: bucket/source_key/dest_key");
+                // 源与目标相同时 copy+delete 会删掉对象本身
+                if (srcKey == dstKey)
+                    return McpToolArgs.Error($"源对象键与目标对象键相同: {srcKey}");
 
                 try
                 {
