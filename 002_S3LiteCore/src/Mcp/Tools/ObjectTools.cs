@@ -55,7 +55,7 @@ public static class ObjectTools
                         prefix,
                         items = page,
                         count = page.Count(),
-                        hasMore = items.Count > maxKeys
+                        hasMore = items.Count > Math.Min(maxKeys, 1000)
                     });
                 }
                 catch (Exception ex) { return McpToolArgs.Error(ex); }
@@ -413,7 +413,7 @@ public static class ObjectTools
                 if (content == null) return McpToolArgs.Error("缺少参数 content");
                 var contentType = McpToolArgs.GetString(args, "content_type") ?? "text/plain";
 
-                if (content.Length > MaxInlineBytes)
+                if (Encoding.UTF8.GetByteCount(content) > MaxInlineBytes)
                     return McpToolArgs.Error($"内容超限 (>{MaxInlineBytes / 1024}KB), 请分批写入或减小内容");
 
                 try
