@@ -172,7 +172,17 @@ public class McpHttpServer : IAsyncDisposable
         // 映射 SDK MCP 端点
         app.MapMcp("/mcp");
 
-        await app.StartAsync(ct);
+        try
+        {
+            await app.StartAsync(ct);
+        }
+        catch
+        {
+            // 启动失败（如端口占用）时释放已构建的应用和会话
+            await app.DisposeAsync();
+            session.Dispose();
+            throw;
+        }
 
         _app = app;
         _session = session;
@@ -270,9 +280,9 @@ public class McpHttpServer : IAsyncDisposable
             {
                 _toolCollection.Add(tool);
             }
-        }
 
-        Log.Information("[MCP HTTP] 已按新配置热更新工具集: {Count} 个工具", _toolCollection.Count);
+            Log.Information("[MCP HTTP] 已按新配置热更新工具集: {Count} 个工具", _toolCollection.Count);
+        }
     }
 
     private IReadOnlyList<McpServerTool> BuildCurrentTools()
@@ -297,8 +307,8 @@ public class McpHttpServer : IAsyncDisposable
     }
 
     /// <summary>
-    /// Returns at most maxLength characters from one read, or an empty string on any failure, so
-    /// logging cannot fail the request.
+    /// Returns at most maxLength + 1 characters from one read, so the caller can tell a longer body,
+    /// or an empty string on any failure, so logging cannot fail the request.
     /// </summary>
     private static async Task<string> ReadBodyAsync(HttpRequest request, int maxLength)
     {
@@ -310,7 +320,7 @@ public class McpHttpServer : IAsyncDisposable
             var count = await reader.ReadAsync(buffer.AsMemory(0, maxLength + 1));
             // 复位可重读性，SDK 仍能读取完整请求体
             request.Body.Position = 0;
-            return new string(buffer, 0, Math.Min(count, maxLength));
+            return new string(buffer, 0, count);
         }
         catch
         {
