@@ -50,9 +50,9 @@ namespace S3Lite.Core.Mcp.Tools
                 McpToolParameter.Str("endpoint", "服务端点, 如 https://oss-cn-chengdu.aliyuncs.com", required: true),
                 McpToolParameter.Str("access_key", "AccessKey", required: true),
                 McpToolParameter.Str("secret_key", "SecretKey", required: true),
-                McpToolParameter.Str("region", "区域, 默认 us-east-1"),
-                McpToolParameter.Bool("force_path_style", "是否强制路径风格, 默认 false"),
-                McpToolParameter.Bool("skip_ssl_verification", "是否跳过 SSL 校验, 默认 false")
+                McpToolParameter.Str("region", "区域, 默认 us-east-1", required: false),
+                McpToolParameter.Bool("force_path_style", "是否强制路径风格, 默认 false", required: false),
+                McpToolParameter.Bool("skip_ssl_verification", "是否跳过 SSL 校验, 默认 false", required: false)
             }, args =>
             {
                 var name = McpToolArgs.GetString(args, "name");
@@ -89,7 +89,7 @@ namespace S3Lite.Core.Mcp.Tools
             registry.Register("account.delete", "删除 S3 账号（需 confirm=true，危险操作）", new[]
             {
                 McpToolParameter.Str("account_id", "账户 ID", required: true),
-                McpToolParameter.Bool("confirm", "危险操作确认; 必须传 true 才会执行")
+                McpToolParameter.Bool("confirm", "危险操作确认; 必须传 true 才会执行", required: false)
             }, args =>
             {
                 var id = McpToolArgs.GetString(args, "account_id");
@@ -171,9 +171,10 @@ namespace S3Lite.Core.Mcp.Tools
                 if (string.IsNullOrEmpty(accountId)) return McpToolArgs.Error("缺少参数 account_id");
                 try
                 {
-                    // The probe opens, or reuses, a real connection and leaves it open; unlike
-                    // connection.connect it does not call UpdateState.
+                    // The probe opens, or reuses, a real connection and leaves it open, so the
+                    // session state is updated as connection.connect does.
                     var conn = await getSession().Connections.ConnectAsync(accountId);
+                    getSession().UpdateState();
                     var buckets = await conn.S3.ListBucketsAsync();
                     getSession().Touch();
                     return McpJson.Serialize(new { ok = true, buckets_count = buckets.Count });

@@ -19,7 +19,7 @@ namespace S3Lite.Core.Mcp.Tools
         {
             registry.RegisterAsync("bucket.list", "列出当前连接的所有桶", new[]
             {
-                McpToolParameter.Str("account_id", "账户 ID; 省略则用当前活动连接")
+                McpToolParameter.Str("account_id", "账户 ID; 省略则用当前活动连接", required: false)
             }, async args =>
             {
                 try
@@ -38,7 +38,7 @@ namespace S3Lite.Core.Mcp.Tools
             registry.RegisterAsync("bucket.exists", "检查桶是否存在", new[]
             {
                 McpToolParameter.Str("name", "桶名", required: true),
-                McpToolParameter.Str("account_id", "账户 ID; 省略则用当前活动连接")
+                McpToolParameter.Str("account_id", "账户 ID; 省略则用当前活动连接", required: false)
             }, async args =>
             {
                 var name = McpToolArgs.GetString(args, "name");
@@ -58,7 +58,7 @@ namespace S3Lite.Core.Mcp.Tools
             registry.RegisterAsync("bucket.create", "创建桶（含命名规则校验）", new[]
             {
                 McpToolParameter.Str("name", "桶名 (3-63 字符, 小写字母/数字/连字符/点)", required: true),
-                McpToolParameter.Str("account_id", "账户 ID; 省略则用当前活动连接")
+                McpToolParameter.Str("account_id", "账户 ID; 省略则用当前活动连接", required: false)
             }, async args =>
             {
                 var name = McpToolArgs.GetString(args, "name");
@@ -79,8 +79,8 @@ namespace S3Lite.Core.Mcp.Tools
             registry.RegisterAsync("bucket.delete", "删除桶（需 confirm=true，危险操作）", new[]
             {
                 McpToolParameter.Str("name", "桶名", required: true),
-                McpToolParameter.Bool("confirm", "危险操作确认; 必须传 true 才会执行"),
-                McpToolParameter.Str("account_id", "账户 ID; 省略则用当前活动连接")
+                McpToolParameter.Bool("confirm", "危险操作确认; 必须传 true 才会执行", required: false),
+                McpToolParameter.Str("account_id", "账户 ID; 省略则用当前活动连接", required: false)
             }, async args =>
             {
                 var name = McpToolArgs.GetString(args, "name");
@@ -109,6 +109,7 @@ namespace S3Lite.Core.Mcp.Tools
             {
                 conn = session.Connections.Get(accountId);
                 if (conn == null) conn = await session.Connections.ConnectAsync(accountId);
+                session.UpdateState();
             }
             else
             {
