@@ -26,7 +26,8 @@ public class PreviewPanelTests
     public async Task Text_file_shows_its_first_part_and_load_more_appends_the_rest()
     {
         var big = string.Concat(Enumerable.Range(0, 400).Select(i => $"line {i:D4}\n"));
-        await using var s = await PanelSession.OpenAsync(new() { ["hello.txt"] = U("你好, S3Lite!\n"), ["big.log"] = U(big) },
+        var readme = new string('中', 300); // the 512-byte sniff window ends inside a character
+        await using var s = await PanelSession.OpenAsync(new() { ["hello.txt"] = U("你好, S3Lite!\n"), ["big.log"] = U(big), ["README"] = U(readme) },
             p => p.TextInitialBytes = 1000);
 
         await s.SelectAsync("hello.txt");
@@ -40,6 +41,10 @@ public class PreviewPanelTests
         await s.Preview.LoadMoreCommand.ExecuteAsync(null);
         await UiWait.Until(() => !s.Preview.HasMore);
         Assert.Equal(big, s.Preview.TextContent);
+
+        await s.SelectAsync("README");
+        await UiWait.Until(() => s.Preview.TextContent == readme || s.Preview.ErrorText != null);
+        Assert.Equal(readme, s.Preview.TextContent);
     }
 
     [AvaloniaFact]

@@ -121,9 +121,9 @@ public static class PreviewTypeDetector
                                                 throwOnInvalidBytes: true);
         try
         {
-            // A multi-byte character cut off at the end of a 512-byte sniff window can make this
-            // throw, so such text may be judged non-text.
-            _ = utf8.GetString(data);
+            // Without a flush, a multi-byte character cut off at the end of the 512-byte sniff window
+            // is held back instead of throwing, so such text is still judged as text.
+            _ = utf8.GetDecoder().GetCharCount(data, 0, data.Length, flush: false);
         }
         catch (System.Text.DecoderFallbackException)
         {
