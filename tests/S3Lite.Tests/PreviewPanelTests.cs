@@ -50,7 +50,7 @@ public class PreviewPanelTests
     [AvaloniaFact]
     public async Task Json_file_pretty_print_toggles_and_copy_puts_the_text_on_the_clipboard()
     {
-        const string raw = "{\"name\":\"S3Lite\",\"tags\":[\"a\"]}";
+        const string raw = "{\"name\":\"S3Lite\",\"tags\":[\"a\",\"中文\"]}";
         await using var s = await PanelSession.OpenAsync(new() { ["data.json"] = U(raw) });
         await s.SelectAsync("data.json");
         await UiWait.Until(() => s.Preview.TextContent == raw);
@@ -58,7 +58,7 @@ public class PreviewPanelTests
 
         await s.Preview.PrettyCommand.ExecuteAsync(null);
         Assert.True(s.Preview.IsPretty);
-        Assert.Equal("{\n  \"name\": \"S3Lite\",\n  \"tags\": [\n    \"a\"\n  ]\n}", s.Preview.TextContent.ReplaceLineEndings("\n"));
+        Assert.Equal("{\n  \"name\": \"S3Lite\",\n  \"tags\": [\n    \"a\",\n    \"中文\"\n  ]\n}", s.Preview.TextContent.ReplaceLineEndings("\n"));
         await s.Preview.PrettyCommand.ExecuteAsync(null);
         Assert.False(s.Preview.IsPretty);
         Assert.Equal(raw, s.Preview.TextContent);

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Xml.Linq;
 using Avalonia;
@@ -360,7 +361,7 @@ public partial class PreviewPanelViewModel : ObservableObject, IDisposable
                 case "json":
                 case "jsonl":
                     using (var doc = JsonDocument.Parse(text))
-                        return JsonSerializer.Serialize(doc.RootElement, new JsonSerializerOptions { WriteIndented = true });
+                        return JsonSerializer.Serialize(doc.RootElement, new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
 
                 case "xml":
                     var xdoc = XDocument.Parse(text);
