@@ -593,6 +593,10 @@ public partial class PreviewPanelViewModel : ObservableObject, IDisposable
         IsSelectionMode = false;
         IsAnimatedGif = false;
         ErrorText = null;
+        TextContent = "";
+        Image = null;
+        ImageInfo = "";
+        StatusText = "";
         CanCopyContent = false;
         TypeCategory = "文本";
         TypeBadge = FormatTypeBadge(_extension);
