@@ -594,6 +594,7 @@ public partial class PreviewPanelViewModel : ObservableObject, IDisposable
         IsAnimatedGif = false;
         ErrorText = null;
         TextContent = "";
+        Image?.Dispose();
         Image = null;
         ImageInfo = "";
         StatusText = "";
@@ -794,6 +795,7 @@ public partial class PreviewPanelViewModel : ObservableObject, IDisposable
         CurrentItem = null;
         _fullText = null;
         TextContent = "";
+        Image?.Dispose();
         Image = null;
         ZoomFactor = 1.0;
         IsFitToWindow = true;
@@ -829,6 +831,7 @@ public partial class PreviewPanelViewModel : ObservableObject, IDisposable
         IsVisible = false;
         IsSelectionMode = false;
         SelectionSummary = "";
+        Image?.Dispose();
         Image = null;
         ZoomFactor = 1.0;
         IsFitToWindow = true;
