@@ -208,8 +208,8 @@ public partial class PreviewPanelViewModel : ObservableObject, IDisposable
         // IsPrettyLoading blocks re-entry while a format request is running.
         if (_s3 == null || CurrentItem == null || IsPrettyLoading) return;
 
-        // This branch switches formatting off. The raw text is restored only when the full text
-        // was fetched in this session.
+        // This branch switches formatting off. The raw text is restored from the full text fetched
+        // in this session; a view restored from the pretty cache reads it again from the start.
         if (IsPretty)
         {
             IsPretty = false;
@@ -220,6 +220,7 @@ public partial class PreviewPanelViewModel : ObservableObject, IDisposable
                 _loadedLength = _totalSize;
                 HasMore = false;
             }
+            else { await LoadSegmentAsync(0); return; }
             StatusText = $"已显示全部 {FormatSize(_totalSize)}";
             return;
         }
