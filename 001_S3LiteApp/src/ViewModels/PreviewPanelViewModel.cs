@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -150,7 +151,7 @@ public partial class PreviewPanelViewModel : ObservableObject, IDisposable
     private readonly Dictionary<string, string> _prettyLangCache = new();
     private readonly Dictionary<string, long> _prettySizeCache = new();
     private ObjectMetadata? _meta;
-    private readonly Dictionary<string, (DateTime Time, ObjectMetadata Meta)> _metaCache = new();
+    private readonly ConcurrentDictionary<(string Bucket, string Key), (DateTime Time, ObjectMetadata Meta)> _metaCache = new();
     private static readonly TimeSpan MetaCacheTtl = TimeSpan.FromSeconds(30);
 
     private const int RecentTextCacheMax = 5;
@@ -192,13 +193,13 @@ public partial class PreviewPanelViewModel : ObservableObject, IDisposable
 
     private async Task<ObjectMetadata> GetMetaCachedAsync(IPreviewSource s3, string bucket, string key)
     {
-        // Metadata is reused for up to 30 seconds per key and then fetched again. The key alone is
-        // the cache key, without the bucket.
-        if (_metaCache.TryGetValue(key, out var entry) && DateTime.UtcNow - entry.Time < MetaCacheTtl)
+        // Metadata is reused for up to 30 seconds per bucket and key and then fetched again. The
+        // cache is concurrent because formatting reads it from a pool thread.
+        if (_metaCache.TryGetValue((bucket, key), out var entry) && DateTime.UtcNow - entry.Time < MetaCacheTtl)
             return entry.Meta;
 
         var meta = await s3.GetMetadataAsync(bucket, key).ConfigureAwait(false);
-        _metaCache[key] = (DateTime.UtcNow, meta);
+        _metaCache[(bucket, key)] = (DateTime.UtcNow, meta);
         return meta;
     }
 
