@@ -361,9 +361,13 @@ public partial class PreviewPanelViewModel : ObservableObject, IDisposable
             switch (ext?.ToLowerInvariant())
             {
                 case "json":
-                case "jsonl":
                     using (var doc = JsonDocument.Parse(text))
                         return JsonSerializer.Serialize(doc.RootElement, new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
+
+                case "jsonl":
+                    // JSON Lines holds one document per line, so each non-blank line is formatted on
+                    // its own.
+                    return string.Join("\n", text.Split('\n').Where(l => !string.IsNullOrWhiteSpace(l)).Select(l => FormatPretty(l, "json")));
 
                 case "xml":
                     var xdoc = XDocument.Parse(text);
@@ -376,7 +380,7 @@ public partial class PreviewPanelViewModel : ObservableObject, IDisposable
 
                 case "csv":
                 case "tsv":
-                    return FormatCsv(text);
+                    return FormatCsv(text, ext!.Equals("tsv", StringComparison.OrdinalIgnoreCase) ? '\t' : ',');
 
                 default:
                     return text;
@@ -388,17 +392,17 @@ public partial class PreviewPanelViewModel : ObservableObject, IDisposable
         }
     }
 
-    private static string FormatCsv(string text)
+    private static string FormatCsv(string text, char separator)
     {
         // Lines are split on '\n' with a trailing '\r' removed, so CRLF and LF files behave alike.
         // Blank lines are dropped.
         var lines = text.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Length > 0).ToList();
         if (lines.Count == 0) return text;
         // Simple split, not CSV-aware (quoted fields with commas will break)
-        var rows = lines.Select(l => l.Split(',')).ToList();
+        var rows = lines.Select(l => l.Split(separator)).ToList();
         var colCount = rows.Max(r => r.Length);
-        // A single column means there was no comma anywhere, so alignment would change nothing and
-        // the text is returned as is.
+        // A single column means there was no separator anywhere, so alignment would change nothing
+        // and the text is returned as is.
         if (colCount <= 1) return text;
         var colWidths = new int[colCount];
         for (int c = 0; c < colCount; c++)
