@@ -97,15 +97,15 @@ public class PreviewCache
             });
 
             // LRU eviction per tab
-            var total = list.Sum(e => (long)e.Data.Length);
-            // The limit applies to one bucket's list within a tab. Count > 1 always keeps one
+            var total = buckets.Values.Sum(l => l.Sum(e => (long)e.Data.Length));
+            // The limit applies to all buckets' lists within a tab. Count > 1 always keeps one
             // entry, even if that entry alone exceeds the limit. Example: with a limit of 1000,
             // entries of 600 and then 700 total 1300, so the 600 is evicted.
-            while (total > _settings.CacheBytesPerTab && list.Count > 1)
+            while (total > _settings.CacheBytesPerTab && buckets.Values.Sum(l => l.Count) > 1)
             {
                 // OrderBy is stable, so entries with equal stamps leave in list order.
-                var entry = list.OrderBy(e => e.LastAccessTicks).First();
-                list.Remove(entry);
+                var (owner, entry) = buckets.Values.SelectMany(l => l.Select(e => (l, e))).OrderBy(x => x.e.LastAccessTicks).First();
+                owner.Remove(entry);
                 total -= entry.Data.Length;
             }
         }
