@@ -33,6 +33,11 @@ public class SessionTabTests : IDisposable
         var (w, vm) = await OpenAsync("moto-one", "moto-two");
         w.KeyPressQwerty(PhysicalKey.N, RawInputModifiers.Control);
         await UiWait.Until(() => vm.Tabs.Count == 2 && Cards(w).Count == 2, "Ctrl+N opens a tab with both account cards");
+        // A disconnect while the connection is still being made leaves the tab unconnected, with no error.
+        var attempt = vm.SelectedSessionTab!.DoConnectAsync(vm.SelectedSessionTab.AvailableAccounts[0]);
+        await vm.SelectedSessionTab.DisconnectAsync();
+        await attempt;
+        Assert.Equal((true, "已断开"), (vm.SelectedSessionTab.IsUnconnected, vm.SelectedSessionTab.StatusBarText));
         var tab = await ConnectAsync(w, vm, "moto-two");
         Assert.Equal("moto-two", tab.TabTitle);
         var dot = TabHeader(w, tab).GetVisualDescendants().OfType<Ellipse>().Single();

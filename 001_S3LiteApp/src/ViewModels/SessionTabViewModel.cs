@@ -412,13 +412,15 @@ public partial class SessionTabViewModel : WorkspaceTab
 
                 _s3Service = new S3Service();
                 _lister = _s3Service;
+                // Kept locally: a disconnect meanwhile sets the field to null.
+                var service = _s3Service;
                 await _s3Service.ConnectAsync(account);
 
                 // 连接期间已被断开：丢弃本次连接
                 if (!_connectGate.IsCurrent(epoch))
                 {
                     Log.Information("连接尝试已被断开取消: {Name}", account.Name);
-                    _s3Service.Dispose();
+                    service.Dispose();
                     _s3Service = null;
                     _lister = null;
                     ConnectionStatus = ConnectionStatus.Disconnected;
