@@ -140,6 +140,12 @@ public class SessionTabTests : IDisposable
         for (int x = 1; x <= 10; x++) w.MouseMove(p - new Point(x * 60, 0));
         w.MouseUp(p - new Point(600, 0), MouseButton.Left);
         await UiWait.Until(() => !tab.ShowTimeColumn && !tab.ShowSizeColumn, "the columns follow the list's width");
+
+        // A disconnect while a listing is in flight ends the loading state.
+        w.KeyPressQwerty(PhysicalKey.F5, RawInputModifiers.None);
+        Assert.True(tab.IsLoading);
+        await tab.DisconnectAsync();
+        Assert.False(tab.IsLoading);
         w.Close();
     }
 

@@ -581,6 +581,8 @@ public partial class SessionTabViewModel : WorkspaceTab
 
         CurrentAccount = null;
         ConnectionStatus = ConnectionStatus.Disconnected;
+        // A load still in flight is stale now and leaves the flag alone, so it is cleared here.
+        IsLoading = false;
         Buckets.Clear();
         FilteredBuckets.Clear();
         Objects.Clear();
