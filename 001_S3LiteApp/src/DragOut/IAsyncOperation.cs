@@ -25,9 +25,9 @@ public interface IAsyncOperation
     /// PreserveSig returns the raw HRESULT instead of throwing, so callers must check the int
     /// themselves.
     /// </summary>
-    [PreserveSig] int StartOperation();
+    [PreserveSig] int StartOperation(IntPtr pbcReserved);
     [PreserveSig] int InOperation(out int pfInAsyncOp);
-    [PreserveSig] int EndOperation();
+    [PreserveSig] int EndOperation(int hResult, IntPtr pbcReserved, int dwEffects);
 }
 
 /// <summary>
@@ -44,7 +44,7 @@ public interface IDataObjectAsyncCapability
     /// </summary>
     [PreserveSig] int SetAsyncMode(int fDoOpAsync);
     [PreserveSig] int GetAsyncMode(out int pfDoOpAsync);
-    [PreserveSig] int StartOperation();
+    [PreserveSig] int StartOperation(IntPtr pbcReserved);
     [PreserveSig] int InOperation(out int pfInAsyncOp);
-    [PreserveSig] int EndOperation();
+    [PreserveSig] int EndOperation(int hResult, IntPtr pbcReserved, int dwEffects);
 }

@@ -29,18 +29,18 @@ namespace S3Lite.App.DragOut
 
         public int SetAsyncMode(int fDoOpAsync) { _asyncMode = fDoOpAsync != 0 ? VARIANT_TRUE : VARIANT_FALSE; return S_OK; }
         public int GetAsyncMode(out int pfDoOpAsync) { pfDoOpAsync = _asyncMode; return S_OK; }
-        public int StartOperation() { _inAsyncOperation = VARIANT_TRUE; return S_OK; }
+        public int StartOperation(IntPtr pbcReserved) { _inAsyncOperation = VARIANT_TRUE; return S_OK; }
         public int InOperation(out int pfInAsyncOp) { pfInAsyncOp = _inAsyncOperation; return S_OK; }
-        public int EndOperation() { _inAsyncOperation = VARIANT_FALSE; return S_OK; }
+        public int EndOperation(int hResult, IntPtr pbcReserved, int dwEffects) { _inAsyncOperation = VARIANT_FALSE; return S_OK; }
 
         /// <summary>
         /// Explicit forwards, so calls through either async interface reach the same state.
         /// </summary>
         int IAsyncOperation.SetAsyncMode(int fDoOpAsync) => SetAsyncMode(fDoOpAsync);
         int IAsyncOperation.GetAsyncMode(out int pfDoOpAsync) => GetAsyncMode(out pfDoOpAsync);
-        int IAsyncOperation.StartOperation() => StartOperation();
+        int IAsyncOperation.StartOperation(IntPtr pbcReserved) => StartOperation(pbcReserved);
         int IAsyncOperation.InOperation(out int pfInAsyncOp) => InOperation(out pfInAsyncOp);
-        int IAsyncOperation.EndOperation() => EndOperation();
+        int IAsyncOperation.EndOperation(int hResult, IntPtr pbcReserved, int dwEffects) => EndOperation(hResult, pbcReserved, dwEffects);
 
         public VirtualFileDataObject(IReadOnlyList<VirtualFile> files) => _files = files;
 
