@@ -89,10 +89,17 @@ public sealed class ComStream : COMIStream, IDisposable
     /// </summary>
     public void Clone(out COMIStream ppstm) => ppstm = new ComStream(_inner);
 
+    /// <summary>
+    /// The drop target only releases the IStream and never calls Dispose, so the wrapper closes the
+    /// stream and frees the marshaler once it is collected.
+    /// </summary>
+    ~ComStream() => Dispose();
+
     public void Dispose()
     {
         if (_disposed) return;
         _disposed = true;
+        GC.SuppressFinalize(this);
         if (_ftm != IntPtr.Zero)
         {
             Marshal.Release(_ftm);
