@@ -269,10 +269,10 @@ namespace S3Lite.App.DragOut
 
             public int Skip(int celt)
             {
-                _pos = Math.Min(_items.Length, _pos + celt);
-                // Returns S_FALSE once the end is reached, even when exactly celt items were
-                // skipped.
-                return _pos == _items.Length ? 1 : 0;
+                int skipped = Math.Min(celt, _items.Length - _pos);
+                _pos += skipped;
+                // Returns S_FALSE only when fewer than celt items were left to skip.
+                return skipped == celt ? 0 : 1;
             }
 
             public int Reset() { _pos = 0; return 0; }
