@@ -524,7 +524,9 @@ public partial class SessionTabViewModel : WorkspaceTab
 
         try
         {
-            await NavigateToFolderAsync(prefix);
+            // A failed listing is reported by the result, not thrown; it takes the same fallback.
+            if (!await NavigateToFolderAsync(prefix))
+                throw new InvalidOperationException("恢复路径列出失败");
         }
         catch (Exception ex)
         {
@@ -691,9 +693,10 @@ public partial class SessionTabViewModel : WorkspaceTab
     }
 
     /// <summary>
-    /// 进入文件夹（供 SessionsViewModel 路由复用）
+    /// 进入文件夹（供 SessionsViewModel 路由复用）。
+    /// 返回 false 表示对象列表加载失败（错误已提示）。
     /// </summary>
-    public async Task NavigateToFolderAsync(string prefix)
+    public async Task<bool> NavigateToFolderAsync(string prefix)
     {
         Preview.ClearRecentTextCache();
 
@@ -701,7 +704,7 @@ public partial class SessionTabViewModel : WorkspaceTab
         SearchText = "";
         SelectedObjects.Clear();
         UpdateBreadcrumbs();
-        await LoadObjectsInternalAsync();
+        return await LoadObjectsInternalAsync() != LoadResult.Failed;
     }
 
     /// <summary>
