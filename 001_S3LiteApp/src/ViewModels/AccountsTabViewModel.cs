@@ -249,7 +249,8 @@ public partial class AccountsTabViewModel : WorkspaceTab
     {
         // Probe results are kept by account Id across the rebuild, so editing, duplicating or
         // deleting an account does not wipe the status of the others. A duplicate gets a new Id
-        // and starts as NotProbed.
+        // and starts as NotProbed, and so does a row whose probe is still running, because that
+        // result goes to the old row and is dropped.
         var probeResults = Rows.ToDictionary(
             r => r.Account.Id,
             r => (r.ProbeState, r.ProbeError),
@@ -259,7 +260,7 @@ public partial class AccountsTabViewModel : WorkspaceTab
         foreach (var account in _accountService.GetAccounts())
         {
             var row = new AccountRowViewModel(this, account);
-            if (probeResults.TryGetValue(account.Id, out var probe))
+            if (probeResults.TryGetValue(account.Id, out var probe) && probe.ProbeState != ProbeState.Probing)
             {
                 row.ProbeState = probe.ProbeState;
                 row.ProbeError = probe.ProbeError;
