@@ -83,6 +83,9 @@ public partial class MainWindow
         }
     }
 
+    // Counts the tips shown, so only the timer of the latest one hides it.
+    private int _copyTipShown;
+
     private void ShowToastNearControl(Avalonia.Visual visual, string message)
     {
         try
@@ -116,12 +119,14 @@ public partial class MainWindow
                 var maxLeft = Bounds.Width - CopyTipBorder.DesiredSize.Width - 8;
                 if (Avalonia.Controls.Canvas.GetLeft(CopyTipBorder) > maxLeft)
                     Avalonia.Controls.Canvas.SetLeft(CopyTipBorder, Math.Max(0, maxLeft));
-                // Hides the tip after 1.5 s. Each call starts its own timer, so an earlier timer
-                // can hide a newer tip early.
+                // Hides the tip after 1.5 s. Each call starts its own timer, and a timer whose tip
+                // has since been replaced leaves the newer one shown.
+                var shown = ++_copyTipShown;
                 Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(async () =>
                 {
                     await System.Threading.Tasks.Task.Delay(1500);
-                    CopyTipBorder.IsVisible = false;
+                    if (shown == _copyTipShown)
+                        CopyTipBorder.IsVisible = false;
                 });
             }
         }
