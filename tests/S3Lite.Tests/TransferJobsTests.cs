@@ -91,6 +91,11 @@ public sealed class TransferJobsTests : IDisposable
 
         Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(target));
         Assert.False(File.Exists(target + ".s3lite_tmp"));
+
+        // A partial file longer than the offset the download resumes from is written from that offset.
+        File.WriteAllBytes(target + ".s3lite_tmp", File.ReadAllBytes(source)[..(kept + 1000)]);
+        await s3.DownloadFileAsync(bucket, "dl/data.bin", target, resumeOffset: kept);
+        Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(target));
     }
 
     [Theory]

@@ -339,13 +339,15 @@ internal class VirtualHostedS3Client : IDisposable
             {
                 if (appendOffset > 0)
                 {
-                    // The temp file is shorter or longer than the offset the server resumed from.
-                    // Appending at the end keeps what is already on disk, but a length that
-                    // doesn't match means the bytes may not line up with the range that was sent.
-                    if (fileStream.Length != appendOffset)
-                        fileStream.Seek(0, SeekOrigin.End);
-                    else
-                        fileStream.Seek(appendOffset, SeekOrigin.Begin);
+                    // The range sent starts at appendOffset, so the bytes go there. A temp file
+                    // longer than that is cut back to it; a shorter one lacks bytes this response
+                    // cannot fill, so the download fails and keeps the file for a retry to resume.
+                    if (fileStream.Length < appendOffset)
+                        throw new S3OperationException(
+                            $"断点续传失败: 临时文件只有 {fileStream.Length} 字节, 少于续传位置 {appendOffset}",
+                            suggestedAction: "请重试下载");
+                    fileStream.SetLength(appendOffset);
+                    fileStream.Seek(appendOffset, SeekOrigin.Begin);
                 }
 
                 var transferredBytes = appendOffset;
