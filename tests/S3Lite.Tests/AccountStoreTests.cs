@@ -38,5 +38,16 @@ public class AccountStoreTests
         var stored = File.ReadAllText(Path.Combine(reloaded.ConfigDirectory, "accounts.json"));
         Assert.Contains("store-test-edited", stored);
         Assert.DoesNotContain(secret, stored);
+
+        // A secret another device encrypted (here Windows DPAPI) stays in the file when this one saves.
+        var file = Path.Combine(reloaded.ConfigDirectory, "accounts.json");
+        var synced = Newtonsoft.Json.Linq.JArray.Parse(stored);
+        synced.Single(a => (string?)a["Id"] == added.Id)["SecretKey"] = "DP1:b3RoZXItZGV2aWNl";
+        File.WriteAllText(file, synced.ToString());
+        var other = new AccountService();
+        Assert.True(other.GetAccount(added.Id)!.NeedsResecretKey);
+        other.MarkConnected(added.Id);
+        Assert.Contains("DP1:b3RoZXItZGV2aWNl", File.ReadAllText(file));
+        other.DeleteAccount(added.Id);
     }
 }

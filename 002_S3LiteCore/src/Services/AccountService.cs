@@ -23,6 +23,8 @@ public class AccountService
     // 加密前缀标识：用于在解密时明确知道使用哪种方式加密的
     private const string DPAPI_PREFIX = "DP1:";
     private const string AES_PREFIX = "AES:";
+    // 本机解不开的密文（如另一台设备加密的），按账户 ID 保留，保存时原样写回，不被标记覆盖
+    private readonly Dictionary<string, string> _undecryptableSecrets = new();
 
     public AccountService()
     {
@@ -494,11 +496,15 @@ public class AccountService
     private S3Account EncryptAccount(S3Account account)
     {
         var encrypted = account.Clone();
-        // The __NEEDS_REKEY__ marker is written as-is so that an undecryptable key stays
-        // recognizable across saves instead of being encrypted as if it were a secret.
+        // An undecryptable key is written back as the ciphertext it was loaded from, so another
+        // device that can decrypt it keeps it; the marker itself is never encrypted as a secret.
         if (!string.IsNullOrEmpty(encrypted.SecretKey) && encrypted.SecretKey != "__NEEDS_REKEY__")
         {
             encrypted.SecretKey = Protect(encrypted.SecretKey);
+        }
+        else if (encrypted.SecretKey == "__NEEDS_REKEY__" && _undecryptableSecrets.TryGetValue(encrypted.Id, out var cipherText))
+        {
+            encrypted.SecretKey = cipherText;
         }
         return encrypted;
     }
@@ -508,8 +514,8 @@ public class AccountService
     /// </summary>
     private void DecryptAccountInPlace(S3Account account)
     {
-        // A failure here leaves the marker instead of the ciphertext. The next save then stores
-        // the marker, and the original ciphertext is discarded.
+        // A failure here leaves the marker instead of the ciphertext; the ciphertext is kept
+        // aside for the next save to write back.
         if (!string.IsNullOrEmpty(account.SecretKey) && account.SecretKey != "__NEEDS_REKEY__")
         {
             try
@@ -519,6 +525,7 @@ public class AccountService
             catch (Exception ex)
             {
                 Log.Warning(ex, "解密凭据失败（可能是跨平台加密数据不兼容），需要重新输入SecretKey");
+                _undecryptableSecrets[account.Id] = account.SecretKey;
                 account.SecretKey = "__NEEDS_REKEY__";
             }
         }
