@@ -51,6 +51,14 @@ public class AppStartupTests
         window.Show();
         var vm = (MainWindowViewModel)window.DataContext!;
 
+        // Without XDG_CONFIG_HOME the config folder is ~/.config/S3Lite.
+        var home = Environment.GetEnvironmentVariable("HOME");
+        var tempHome = Directory.CreateTempSubdirectory("s3lite-home-").FullName;
+        Environment.SetEnvironmentVariable("HOME", tempHome);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+        try { Assert.Equal(Path.Combine(tempHome, ".config", "S3Lite"), new S3Lite.Core.Services.AccountService().ConfigDirectory); }
+        finally { Environment.SetEnvironmentVariable("HOME", home); Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", sharedConfig); }
+
         // The view model opens its first tab after the window has loaded; wait for the accounts page.
         await UiWait.Until(() => window.GetVisualDescendants().OfType<TextBox>()
             .Any(t => t.IsEffectivelyVisible && t.PlaceholderText == "搜索账户名称或地址..."));

@@ -59,9 +59,7 @@ public class AccountService
         // macOS: 使用 Application Support 而非 .config
         if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
         {
-            // On macOS the home is taken from MyDocuments, which .NET maps to the user's home
-            // directory there.
-            var macHome = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+            var macHome = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             return Path.Combine(macHome, "Library", "Application Support", appName);
         }
 
@@ -72,7 +70,7 @@ public class AccountService
             if (!string.IsNullOrEmpty(xdg))
                 return Path.Combine(xdg, appName);
 
-            var home = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+            var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             return Path.Combine(home, ".config", appName);
         }
 
