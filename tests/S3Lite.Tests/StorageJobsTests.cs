@@ -44,6 +44,15 @@ public class StorageJobsTests
         using var failing = new S3Service();
         await Assert.ThrowsAsync<S3OperationException>(() => failing.ConnectAsync(dead));
         Assert.False(failing.IsConnected);
+
+        // A failed reconnect leaves neither the new client nor the earlier account (virtual-hosted: the endpoint
+        // names a bucket that does not exist, so the server answers the connect with an S3 error).
+        await failing.ConnectAsync(account);
+        var refused = account.Clone();
+        refused.Endpoint = pathStyle ? dead.Endpoint : refused.Endpoint.Replace("localhost", "no-such-bucket.localhost");
+        await Assert.ThrowsAsync<S3OperationException>(() => failing.ConnectAsync(refused));
+        Assert.False(failing.IsConnected);
+        Assert.Null(failing.ConnectedAccount);
     }
 
     [Theory]

@@ -56,6 +56,7 @@ namespace S3Lite.Core.Services
                 _virtualHostedClient = null;
                 _httpClient?.Dispose();
                 _httpClient = null;
+                _account = null;
 
                 Log.Information("正在连接S3: {Name} -> {Endpoint}, Region={Region}, ForcePathStyle={FPS}, SkipSSL={SkipSSL}",
                     account.Name, account.Endpoint, account.Region, account.ForcePathStyle, account.SkipSslVerification);
@@ -165,6 +166,16 @@ namespace S3Lite.Core.Services
             }
             finally
             {
+                // 未连接成功（含 S3 错误与取消）时释放本次新建的客户端，IsConnected 不会在失败后仍为 true
+                if (_account == null)
+                {
+                    _minioClient?.Dispose();
+                    _minioClient = null;
+                    _virtualHostedClient?.Dispose();
+                    _virtualHostedClient = null;
+                    _httpClient?.Dispose();
+                    _httpClient = null;
+                }
                 _connectionLock.Release();
             }
         }
