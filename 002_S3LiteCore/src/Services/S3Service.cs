@@ -80,7 +80,7 @@ namespace S3Lite.Core.Services
                         ? "oss"
                         : "s3";
 
-                    var baseEndpoint = isHttp ? $"{host}:{port}" : $"{host}";
+                    var baseEndpoint = isHttp || !uri.IsDefaultPort ? $"{host}:{port}" : $"{host}";
                     _virtualHostedClient = new VirtualHostedS3Client(
                         account.AccessKey, account.SecretKey, region,
                         baseEndpoint, service, _httpClient, isHttp: isHttp);
