@@ -386,9 +386,8 @@ namespace S3Lite.Core.Services
 
                 await foreach (var item in _minioClient!.ListObjectsEnumAsync(listArgs))
                 {
-                    // S3 Key 可能包含 + 符号(如 A+B+C.txt 表示空格)
-                    // 如果 SDK 没有自动解码, 需要手动 URL 解码
-                    var itemKey = Uri.UnescapeDataString(item.Key);
+                    // SDK 以 encoding-type=url 列举: 对象 Key 已由 SDK 解码, 目录前缀仍是 URL 编码, 需手动解码
+                    var itemKey = item.IsDir ? Uri.UnescapeDataString(item.Key) : item.Key;
 
                     if (item.IsDir)
                     {
@@ -456,7 +455,7 @@ namespace S3Lite.Core.Services
 
                 await foreach (var item in _minioClient!.ListObjectsEnumAsync(listArgs))
                 {
-                    var itemKey = Uri.UnescapeDataString(item.Key);
+                    var itemKey = item.Key;
                     if (itemKey == key)
                         return true;
                 }
@@ -490,7 +489,7 @@ namespace S3Lite.Core.Services
 
             await foreach (var item in _minioClient!.ListObjectsEnumAsync(listArgs))
             {
-                keys.Add(Uri.UnescapeDataString(item.Key));
+                keys.Add(item.Key);
             }
 
             return keys;
@@ -687,9 +686,9 @@ namespace S3Lite.Core.Services
                 }
 
                 // 路径风格: 使用Minio SDK
-                if (progress != null)
+                if (progress != null || throttler is { LimitBytesPerSecond: > 0 })
                 {
-                    // 有进度需求时使用流式读取 + 自行汇报进度
+                    // 有进度或限速需求时使用流式读取 + 自行汇报进度、限速
                     var stat = await _minioClient!.StatObjectAsync(new StatObjectArgs()
                         .WithBucket(bucketName)
                         .WithObject(key), cancellationToken);
@@ -712,7 +711,7 @@ namespace S3Lite.Core.Services
                             {
                                 await fileStream.WriteAsync(buffer.AsMemory(0, bytesRead), ct);
                                 transferredBytes += bytesRead;
-                                progress.Report(new TransferProgress
+                                progress?.Report(new TransferProgress
                                 {
                                     TransferredBytes = transferredBytes,
                                     TotalBytes = totalBytes,

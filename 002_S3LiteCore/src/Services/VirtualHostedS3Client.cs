@@ -118,7 +118,7 @@ internal class VirtualHostedS3Client : IDisposable
 
         foreach (var commonPrefix in doc.Descendants(ns + "CommonPrefixes"))
         {
-            var pfx = Uri.UnescapeDataString(commonPrefix.Element(ns + "Prefix")?.Value ?? "");
+            var pfx = commonPrefix.Element(ns + "Prefix")?.Value ?? "";
             // TrimEnd lets "a/b/" display as "b". A key of "/" ends up with an empty display name.
             var displayName = pfx.TrimEnd('/').Split('/').Last();
             items.Add(new S3ObjectItem { Key = pfx, Name = displayName, IsFolder = true, Size = 0 });
@@ -126,7 +126,7 @@ internal class VirtualHostedS3Client : IDisposable
 
         foreach (var content in doc.Descendants(ns + "Contents"))
         {
-            var key = Uri.UnescapeDataString(content.Element(ns + "Key")?.Value ?? "");
+            var key = content.Element(ns + "Key")?.Value ?? "";
             // This skips the placeholder object whose key equals the listed prefix, such as the
             // "dir/" marker that CreateFolderAsync writes, so a folder doesn't list itself.
             if (key == prefix)
@@ -189,7 +189,7 @@ internal class VirtualHostedS3Client : IDisposable
             // Every Key element in the page is collected, recursively. Pages keep being fetched
             // until the response has no NextContinuationToken.
             foreach (var keyElement in doc.Descendants(ns + "Key"))
-                allKeys.Add(Uri.UnescapeDataString(keyElement.Value));
+                allKeys.Add(keyElement.Value);
 
             continuationToken = doc.Descendants(ns + "NextContinuationToken").FirstOrDefault()?.Value;
         } while (continuationToken != null);
