@@ -239,7 +239,10 @@ public class TransferService : IDisposable
             task.StartedAt = DateTime.Now;
             OnTaskChanged(task, TransferChangeKind.Started);
 
-            var progress = new Progress<TransferProgress>(p =>
+            // Reports are handled on the reporting thread before the transfer returns, so none
+            // arrives after Completed; a field write posted to the UI context that runs after the
+            // task has left InProgress is dropped.
+            var progress = new InlineProgress<TransferProgress>(p =>
             {
                 // When a UI SynchronizationContext was captured at construction, progress fields
                 // are written on that context; the change event itself still fires on the thread
@@ -248,6 +251,7 @@ public class TransferService : IDisposable
                 {
                     _uiContext.Post(_ =>
                     {
+                        if (task.Status != TransferStatus.InProgress) return;
                         task.TransferredBytes = p.TransferredBytes;
                         task.TotalBytes = p.TotalBytes;
                         task.UpdateSpeed();
@@ -522,8 +526,10 @@ public class TransferService : IDisposable
         // Completing the writer ends ReadAllAsync once the buffer drains; the loop also breaks
         // early on _disposed, so buffered tasks are left Queued.
         _queue.Writer.TryComplete();
-        // The wait is capped at 5 s, so transfers still running after that may go on writing temp
-        // files that the cleanup below deletes.
+        // Running transfers are cancelled, so they stop before the cleanup below deletes their
+        // temp files.
+        foreach (var t in GetTasks().Where(t => t.Status == TransferStatus.InProgress))
+            CancelTask(t.Id);
         try { _consumerLoop.Wait(TimeSpan.FromSeconds(5)); } catch { }
 
         try
@@ -541,5 +547,11 @@ public class TransferService : IDisposable
         }
 
         GC.SuppressFinalize(this);
+    }
+
+    /// <summary>同步进度回调：Report 在调用线程上直接执行（Progress&lt;T&gt; 会异步排队，可能晚于传输结束才执行）。</summary>
+    private sealed class InlineProgress<T>(Action<T> handler) : IProgress<T>
+    {
+        public void Report(T value) => handler(value);
     }
 }
