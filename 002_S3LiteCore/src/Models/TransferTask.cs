@@ -304,10 +304,13 @@ public partial class TransferTask : ObservableObject
             ClearSpeed();
 
         OnPropertyChanged(nameof(FormattedSpeed));
+        OnPropertyChanged(nameof(DisplaySpeedBps));
         OnPropertyChanged(nameof(FormattedEta));
         OnPropertyChanged(nameof(EstimatedTimeRemaining));
         OnPropertyChanged(nameof(IsTransferring));
         OnPropertyChanged(nameof(IsCompleted));
+        OnPropertyChanged(nameof(AverageSpeedBps));
+        OnPropertyChanged(nameof(CompletedSummaryText));
         OnPropertyChanged(nameof(RightTopText));
         OnPropertyChanged(nameof(RightBottomText));
         OnPropertyChanged(nameof(SubLineText));
