@@ -23,9 +23,18 @@ public static class AccountProbe
     {
         var limit = timeout ?? DefaultTimeout;
         var ownedService = connector == null ? new S3Service() : null;
-        var connect = connector != null
-            ? connector(account)
-            : ownedService!.ConnectAsync(account);
+        Task connect;
+        // 注入的连接实现同步抛出时也按失败结果返回，而非把异常抛给调用方
+        try
+        {
+            connect = connector != null
+                ? connector(account)
+                : ownedService!.ConnectAsync(account);
+        }
+        catch (Exception ex)
+        {
+            connect = Task.FromException(ex);
+        }
 
         // 超时竞速：避免 UI 线程无限等待
         var winner = await Task.WhenAny(connect, Task.Delay(limit));
