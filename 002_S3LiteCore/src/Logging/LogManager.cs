@@ -76,7 +76,8 @@ public static class LogManager
         {
             var entry = zip.CreateEntry(Path.GetFileName(file));
             using var entryStream = entry.Open();
-            using var fileStream = File.OpenRead(file);
+            // 当天的日志文件仍被 logger 以写方式打开，读取时须允许他人写入，否则导出失败
+            using var fileStream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             fileStream.CopyTo(entryStream);
         }
 
